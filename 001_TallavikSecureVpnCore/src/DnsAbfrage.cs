@@ -126,7 +126,7 @@ public static class DnsAbfrage
             // Only A records with 4-byte data are taken; CNAME and other records are stepped over.
             if (typ == 1 && len == 4)
             {
-                ips.Add(new IPAddress(d.AsSpan(pos, 4)));
+                ips.Add(new IPAddress(d.AsSpan(pos, 4).ToArray()));
             }
             pos += len;
         }

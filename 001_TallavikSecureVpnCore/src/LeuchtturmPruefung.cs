@@ -124,14 +124,10 @@ public sealed class LeuchtturmAbfrage
         ZertInfo? zert = null;
         try
         {
-            await using var ssl = new SslStream(tcp.GetStream(), leaveInnerStreamOpen: false);
-            await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
-            {
-                TargetHost = sni,
-                CertificateRevocationCheckMode = X509RevocationMode.NoCheck,
+            using var ssl = new SslStream(tcp.GetStream(), leaveInnerStreamOpen: false,
                 // Nicht abweisen: gebraucht wird nur das Zertifikat; ob es passt, entscheidet PruefenAsync.
                 // Ein abweichender Name allein macht es nicht unglaubwürdig.
-                RemoteCertificateValidationCallback = (_, c, _, fehler) =>
+                userCertificateValidationCallback: (_, c, _, fehler) =>
                 {
                     // The certificate is copied from its raw bytes, because the callback's object
                     // need not outlive the callback.
@@ -141,8 +137,9 @@ public sealed class LeuchtturmAbfrage
                     // Always accepting lets the handshake reach the certificate; whether it fits
                     // is decided only by Passt.
                     return true;
-                },
-            }, kurz.Token);
+                });
+            await ssl.AuthenticateAsClientAsync(sni, null, System.Security.Authentication.SslProtocols.None,
+                checkCertificateRevocation: false).WaitAsync(kurz.Token);
         }
         catch when (!ct.IsCancellationRequested && zert is null)
         {

@@ -21,7 +21,7 @@ public interface ILizenz
 {
     LizenzUrteil Urteil();
 
-    DateTimeOffset? TestBis => null;
+    DateTimeOffset? TestBis { get; }
 }
 
 /// <summary>

@@ -15,7 +15,7 @@ public static class PipeClient
         using var cts = new CancellationTokenSource(zeit ?? TimeSpan.FromSeconds(5));
         try
         {
-            await using var pipe = new NamedPipeClientStream(
+            using var pipe = new NamedPipeClientStream(
                 ".", PipeProtokoll.Name, PipeDirection.InOut,
                 PipeOptions.Asynchronous, TokenImpersonationLevel.Identification);
             await pipe.ConnectAsync(cts.Token).ConfigureAwait(false);

@@ -55,7 +55,7 @@ public sealed class Steuerung
         // An explicit user wish wins over the configured start state; in customer mode without
         // switching rights the start state is forced back.
         var d = benutzerWunschAn ?? k.Benutzer.StartZustand.Equals("an", StringComparison.OrdinalIgnoreCase);
-        if (k.Modus == Modus.Kunde && !k.Benutzer.DarfSchalten) d = k.Benutzer.StartZustand.Equals("an", StringComparison.OrdinalIgnoreCase);
+        if (k.Modus == Modus.Standard && !k.Benutzer.DarfSchalten) d = k.Benutzer.StartZustand.Equals("an", StringComparison.OrdinalIgnoreCase);
         // In Auto mode the wish is ignored and only the location counts: tunnels run everywhere
         // except in the office, including with no network.
         bool soll = k.Modus == Modus.Auto ? !(ort.Ort == Ort.Buero) : d;
@@ -104,7 +104,7 @@ public sealed class Steuerung
             Modus = k.Modus.ToString().ToLowerInvariant(),
             Ort = ort.Ort.ToString().ToLowerInvariant(),
             OrtGrund = ort.Begruendung, Netz = netz.Kurz(),
-            BenutzerWunsch = k.Modus == Modus.Kunde ? (d ? "an" : "aus") : null,
+            BenutzerWunsch = k.Modus == Modus.Standard ? (d ? "an" : "aus") : null,
             Lizenz = lizenz.Text, LizenzGesperrt = !lizenz.Erlaubt, LizenzWarnung = lizenz.Warnen,
             TestBis = lizenz.Erlaubt ? ft.Lizenz.TestBis : null
         };
