@@ -150,8 +150,8 @@ internal static class Program
         {
             ("verbunden-auto", new TrayStatus { Anzeige = "Verbunden", Zustand = TrayZustand.Verbunden, Ort = "unterwegs", Modus = "auto", TunnelAn = true, HandshakeAlterSek = 42 }),
             ("verbunden-standard", new TrayStatus { Anzeige = "Verbunden", Zustand = TrayZustand.Verbunden, Ort = "unterwegs", Modus = "standard", TunnelAn = true, DarfSchalten = true, HandshakeAlterSek = 8 }),
-            ("aus-standard", new TrayStatus { Anzeige = "VPN ist ausgeschaltet", Zustand = TrayZustand.Getrennt, Ort = "unterwegs", Modus = "standard", DarfSchalten = true }),
-            ("buero", new TrayStatus { Anzeige = "Im Büro – kein VPN nötig", Zustand = TrayZustand.BueroKeinVpn, Ort = "buero", Modus = "auto" }),
+            ("aus-standard", new TrayStatus { Anzeige = "VPN ist ausgeschaltet", Zustand = TrayZustand.Aus, Ort = "unterwegs", Modus = "standard", DarfSchalten = true }),
+            ("buero", new TrayStatus { Anzeige = "Im Büro – kein VPN nötig", Zustand = TrayZustand.Buero, Ort = "buero", Modus = "auto" }),
             ("anmeldung", new TrayStatus { Anzeige = "Bitte zuerst im WLAN anmelden", Zustand = TrayZustand.Anmeldung, Ort = "unterwegs", Modus = "auto", TunnelAn = true, AnmeldeUrl = "http://hotspot.example/login" }),
             ("stoerung", new TrayStatus { Anzeige = "Störung: VPN getrennt", Zustand = TrayZustand.Stoerung, Ort = "unterwegs", Modus = "auto", TunnelAn = true }),
             ("support", new TrayStatus { Anzeige = "Keine Lizenz", Zustand = TrayZustand.Support, Ort = "unterwegs", Modus = "auto", LizenzGesperrt = true })
@@ -164,7 +164,7 @@ internal static class Program
         }
 
         // Das Fenster mit dem wirklichen Dienst, wenn er da ist.
-        var echt = Task.Run(() => PipeClient.SendenAsync(PipeBefehl.StatusAbrufen)).GetAwaiter().GetResult();
+        var echt = Task.Run(() => PipeClient.SendenAsync(PipeBefehl.Status)).GetAwaiter().GetResult();
         using (var f = new StatusFenster())
         {
             // The error text is passed only when no status came back. A status that arrived wins

@@ -104,7 +104,7 @@ internal sealed partial class EinstellungenFenster : Form
         Shown += (_, _) => ActiveControl = _nav;
         MinimumSize = new Size(900, 560);
         if (Icon == null)
-            try { Icon = Symbole.Fuer(TrayZustand.Grau); } catch { }
+            try { Icon = Symbole.Fuer(TrayZustand.Aus); } catch { }
 
         _seiten.Add(AllgemeinSeite());
         _seiten.Add(TunnelSeite());
@@ -509,7 +509,7 @@ internal sealed partial class EinstellungenFenster : Form
         try
         {
             // Runs off the UI thread with a 5-second timeout, so the window stays responsive.
-            var antwort = await Task.Run(() => new LeuchtturmPruefer(TimeSpan.FromSeconds(5)).HolenAsync(adresse));
+            var antwort = await Task.Run(() => new LeuchtturmPruefer(TimeSpan.FromSeconds(5)).HolenAsync(adresse, CancellationToken.None));
             if (antwort.Zert == null)
             {
                 LtStatus(antwort.Text, Stil.Fehler);
@@ -544,7 +544,7 @@ internal sealed partial class EinstellungenFenster : Form
 
     private Control MitUebernehmen(FeldMehrzeilig feld, Func<NetzBild, List<string>> werte, string was, string leer)
     {
-        var knopf = new Knopf("Übernehmen", KnopfArt.Normal, null, schlank: false)
+        var knopf = new Knopf("Übernehmen", KnopfArt.Normal, null, gross: false)
         {
             Margin = new Padding(8, 0, 0, 0),
         };
@@ -653,8 +653,8 @@ internal sealed partial class EinstellungenFenster : Form
             // nicht möglich".
             var k = AusFormular();
             var netz = new NetzSystem().Erfassen();
-            var ergebnis = await BueroErkennung.BestimmenAsync(k, netz, new LeuchtturmPruefer());
-            var wo = ergebnis.Ort switch { Ort.Buero => "im Büro", Ort.Mobil => "unterwegs", _ => "ohne Netz" };
+            var ergebnis = await BueroErkennung.BestimmenAsync(k, netz, new LeuchtturmPruefer(), CancellationToken.None);
+            var wo = ergebnis.Ort switch { Ort.Buero => "im Büro", Ort.Unterwegs => "unterwegs", _ => "ohne Netz" };
             Meldung($"Mit diesen Regeln ist das Gerät jetzt {wo}: {ergebnis.Begruendung}. Netz: {netz.Kurz()}",
                 fehler: false);
             if (ergebnis.Warnung != null) LtStatus(ergebnis.Warnung, Stil.Fehler);
@@ -731,7 +731,7 @@ internal sealed partial class EinstellungenFenster : Form
         var k = JsonSerializer.Deserialize<Konfiguration>(_k.AlsJson(), Konfiguration.JsonOptionen)!;
 
         k.Kunde = _kunde.Text.Trim();
-        k.Modus = _modus.Gewaehlt == 1 ? Modus.Automatisch : Modus.Standard;
+        k.Modus = _modus.Gewaehlt == 1 ? Modus.Auto : Modus.Standard;
         k.Benutzer.DarfSchalten = _darfSchalten.Checked;
         k.LaufwerkeWiederherstellen = _laufwerke.Checked;
         k.Benutzer.StartZustand = _startZustand.Gewaehlt == 1 ? "an" : "aus";
@@ -907,13 +907,13 @@ internal sealed partial class EinstellungenFenster : Form
     /// Splits on commas, semicolons and line breaks: "a.de, b.de;c.de" gives three entries.
     /// </summary>
     private static List<string> Liste(string text)
-        => text.Split(new[] { ',', ';', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+        => text.Split(new[] { ',', ';', '\n', '\r' }).Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
 
     /// <summary>
     /// One entry per line, with empty lines dropped.
     /// </summary>
     private static List<string> Zeilenliste(string text)
-        => text.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+        => text.Split(new[] { '\n', '\r' }).Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
 
     private static FlowLayoutPanel Seite(string titel, string unter, params Control[] teile)
     {
@@ -1006,7 +1006,7 @@ internal sealed partial class EinstellungenFenster : Form
 
     private static Knopf KnopfMit(string text, string symbol, EventHandler klick)
     {
-        var k = new Knopf(text, KnopfArt.Normal, symbol, schlank: false)
+        var k = new Knopf(text, KnopfArt.Normal, symbol, gross: false)
         {
             Margin = new Padding(0, 0, 8, 0),
         };

@@ -98,8 +98,8 @@ internal sealed class TrayKontext : ApplicationContext
         menu.Opening += (_, _) => einstellungen.Visible = Pfade.KannAdminWerden() || (Control.ModifierKeys & Keys.Shift) != 0;
 
         _menuSchalter.Click += async (_, _) =>
-            await BefehlAsync(_status?.TunnelAn == true ? PipeBefehl.Aus : PipeBefehl.An);
-        _menuNeu.Click += async (_, _) => await BefehlAsync(PipeBefehl.Neuverbinden);
+            await BefehlAsync(_status?.TunnelAn == true ? PipeBefehl.Aus : PipeBefehl.Ein);
+        _menuNeu.Click += async (_, _) => await BefehlAsync(PipeBefehl.NeuVerbinden);
 
         _symbol.ContextMenuStrip = menu;
         _symbol.Icon = Symbole.Fuer(TrayZustand.Aufbau, SystemInformation.SmallIconSize.Width);
@@ -186,7 +186,7 @@ internal sealed class TrayKontext : ApplicationContext
         Uebernehmen(a);
         if (a.Fehler is not null)
             Hinweis("TALLAVIK Secure VPN", a.Fehler, ToolTipIcon.Warning);
-        else if (b == PipeBefehl.Neuverbinden)
+        else if (b == PipeBefehl.NeuVerbinden)
             Hinweis("TALLAVIK Secure VPN", "Die Verbindung wird neu aufgebaut.", ToolTipIcon.Info);
 
         // Der neue Zustand braucht einen Moment; danach nachfragen, damit der Anwender sein Einschalten sieht
@@ -197,7 +197,7 @@ internal sealed class TrayKontext : ApplicationContext
     {
         _status = a.Status;
         // No status means the service did not answer, which is shown as the Dienst state.
-        TrayZustand z = a.Status?.Zustand ?? TrayZustand.Dienst;
+        TrayZustand z = a.Status?.Zustand ?? TrayZustand.KeinDienst;
         string anzeige = a.Status?.Anzeige ?? "Dienst nicht erreichbar";
         _zustand = z;
         AnimationAnpassen();
@@ -214,12 +214,12 @@ internal sealed class TrayKontext : ApplicationContext
 
         // Counts consecutive 3-second polls in the same state; 10 means about 30 s, and the hint
         // fires exactly once per streak because the check is ==, not >=.
-        _stoerungSeit = z == TrayZustand.Verbindung ? _stoerungSeit + 1 : 0;
-        _supportSeit = z is TrayZustand.Dienst or TrayZustand.Fehler ? _supportSeit + 1 : 0;
+        _stoerungSeit = z == TrayZustand.Stoerung ? _stoerungSeit + 1 : 0;
+        _supportSeit = z is TrayZustand.KeinDienst or TrayZustand.Support ? _supportSeit + 1 : 0;
 
         if (z != _letzterZustand)
         {
-            if (z == TrayZustand.Portal)
+            if (z == TrayZustand.Anmeldung)
             {
                 // Das Klicken auf die Meldung öffnet die Anmeldeseite statt nur das Fenster.
                 _balloonUrl = a.Status?.AnmeldeUrl;
@@ -227,8 +227,8 @@ internal sealed class TrayKontext : ApplicationContext
                     "Dieses WLAN verlangt eine Anmeldung. Klicken Sie hier, um die Anmeldeseite zu öffnen. " +
                     "Danach verbindet sich das VPN von selbst.", ToolTipIcon.Info);
             }
-            else if (z is TrayZustand.Verbunden or TrayZustand.Intern
-                     && _letzterZustand is TrayZustand.Portal or TrayZustand.Verbindung or TrayZustand.Dienst or TrayZustand.Fehler)
+            else if (z is TrayZustand.Verbunden or TrayZustand.VerbundenRelay
+                     && _letzterZustand is TrayZustand.Anmeldung or TrayZustand.Stoerung or TrayZustand.KeinDienst or TrayZustand.Support)
             {
                 Hinweis("TALLAVIK Secure VPN", "Verbunden.", ToolTipIcon.Info);
             }
@@ -254,7 +254,7 @@ internal sealed class TrayKontext : ApplicationContext
         _letzterZustand = z;
     }
 
-    private static bool NetzDa(TrayZustand z) => z is TrayZustand.Verbunden or TrayZustand.Direkt or TrayZustand.Intern;
+    private static bool NetzDa(TrayZustand z) => z is TrayZustand.Verbunden or TrayZustand.Buero or TrayZustand.VerbundenRelay;
 
     /// <summary>Höchstens eine Prüfung zur selben Zeit; sie läuft nebenher, auf Wunsch mit Verzögerung.</summary>
     private void LaufwerkePruefen(string anlass, TimeSpan verzoegerung)
