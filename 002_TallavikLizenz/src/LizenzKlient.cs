@@ -155,7 +155,15 @@ namespace Tallavik.Lizenz
             var test = await antwort.Content.ReadFromJsonAsync<TestAntwort>(Json.Optionen, ct);
             if (test is null || string.IsNullOrWhiteSpace(test.Schluessel))
                 return (null, new(false, null, "nicht erreichbar: keine Antwort"));
-            return (test.Schluessel.Trim(), new(true, null, "Testschlüssel erhalten. Program gb liest den dabei ein."));
+            // Die mitgelieferte signierte Antwort wird wie jede Serverantwort geprüft und muss zur
+            // Anfrage passen; ohne gültige Signatur gibt es keinen Testzeitraum.
+            var daten = Signatur.Pruefen(test.Antwort, _oeffentlicheSchluessel);
+            if (daten is null) return (null, new(false, null, "nicht erreichbar: Signatur ungültig"));
+            if (!Bewertung.PasstZurAnfrage(daten, new(a.Produkt, test.Schluessel, a.GeraeteId, a.Geraetename, a.Version, a.Nonce)))
+                return (null, new(false, null, "nicht erreichbar: Antwort passt nicht zur Anfrage"));
+            // Eine signierte Absage: kein Schlüssel, Lizenzierung fragt erst nach 6 Stunden wieder.
+            if (!daten.IstGueltig) return (null, new(true, daten, "abgelehnt (" + daten.Grund + ")", test.Antwort));
+            return (test.Schluessel.Trim(), new(true, daten, "Testschlüssel erhalten", test.Antwort));
         }
     }
 }
