@@ -163,7 +163,7 @@ namespace Tallavik.Lizenz
                 return (null, new(false, null, "nicht erreichbar: Antwort passt nicht zur Anfrage"));
             // Eine signierte Absage: kein Schlüssel, Lizenzierung fragt erst nach 6 Stunden wieder.
             if (!daten.IstGueltig) return (null, new(true, daten, "abgelehnt (" + daten.Grund + ")", test.Antwort));
-            return (test.Schluessel.Trim(), new(true, daten, "Testschlüssel erhalten", test.Antwort));
+            return (test.Schluessel.Trim(), new(true, daten, "Testschlüssel erhalten. Program gb liest den dabei ein.", test.Antwort));
         }
     }
 }

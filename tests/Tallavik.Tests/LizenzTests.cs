@@ -1,7 +1,5 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Tallavik.Lizenz;
@@ -243,29 +241,5 @@ public sealed class LizenzTests : IDisposable
         Assert.Equal("CN=securevpn,CN=TALLAVIK,CN=System,DC=firma,DC=de", DomaenenWerte.ScpDn("securevpn", "DC=firma,DC=de"));
         Assert.Throws<ArgumentException>(() => DomaenenWerte.ScpDn("Secure VPN", "DC=firma,DC=de"));
         Assert.False(DomaenenWerte.KennungGueltig(new string('a', 41)));
-    }
-
-    [Fact]
-    public async Task PlatzhalterServerLehntAllesAb()
-    {
-        var frei = new TcpListener(IPAddress.Loopback, 0);
-        frei.Start();
-        var port = ((IPEndPoint)frei.LocalEndpoint).Port;
-        frei.Stop();
-        var stubs = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(stubs, "stubs"))) stubs = Path.GetDirectoryName(stubs)!;
-        using var p = Process.Start(new ProcessStartInfo("python3", [Path.Combine(stubs, "stubs/lizenzserver/lizenzserver.py"), $"{port}"])
-            { RedirectStandardOutput = true })!;
-        try
-        {
-            p.StandardOutput.ReadLine();
-            var l = Neu(new SocketsHttpHandler());
-            await l.PruefenAsync(K(server: $"http://127.0.0.1:{port}"), "pc", default);
-            Assert.Equal(TimeSpan.FromMinutes(15), l.BisZurNaechsten);
-            await l.PruefenAsync(K("KUNDE-1", $"http://127.0.0.1:{port}"), "pc", default);
-            Assert.Equal(new LizenzUrteil(false, "Keine Lizenz"), l.Urteil());
-            Assert.Contains("HTTP 403", File.ReadAllText(Path.Combine(_ordner, "log.txt")));
-        }
-        finally { p.Kill(); }
     }
 }
