@@ -34,7 +34,7 @@ public sealed class LeuchtturmPruefer : ILeuchtturmPruefer
     [DllImport("iphlpapi.dll")]
     private static extern int GetBestInterface(uint ziel, out uint index);
 
-    public Task<LeuchtturmAntwort> PruefenAsync(Leuchtturm l, CancellationToken ct) => _abfrage.PruefenAsync(l, ct);
+    public Task<LeuchtturmAntwort> PruefenAsync(Leuchtturm l, CancellationToken ct = default) => _abfrage.PruefenAsync(l, ct);
 
-    public Task<LeuchtturmAntwort> HolenAsync(string adresse, CancellationToken ct) => _abfrage.HolenAsync(adresse, ct: ct);
+    public Task<LeuchtturmAntwort> HolenAsync(string adresse, CancellationToken ct = default) => _abfrage.HolenAsync(adresse, null, ct);
 }

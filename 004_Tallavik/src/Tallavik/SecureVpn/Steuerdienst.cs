@@ -3,7 +3,6 @@ using System.ServiceProcess;
 using System.Text.Json;
 
 using Tallavik.SecureVpn.Core;
-using Tallavik.SecureVpn.Windows;
 
 namespace Tallavik.SecureVpn;
 

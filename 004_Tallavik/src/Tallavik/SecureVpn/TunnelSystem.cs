@@ -1,5 +1,4 @@
 using Tallavik.SecureVpn.Core;
-using Tallavik.SecureVpn.Windows;
 
 using System.ServiceProcess;
 using Tunnel.Driver;
