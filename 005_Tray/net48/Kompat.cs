@@ -1,14 +1,16 @@
 // Nur net48: was Windows Forms von .NET Framework 4.8 gegenueber net10.0 fehlt.
 using System.Runtime.InteropServices;
 
-namespace System.Windows.Forms;
-
-/// <summary>Die Skalierung, die das Tray verlangt; der Wert wie in net10.0.</summary>
-internal enum HighDpiMode
+namespace System.Windows.Forms
 {
-    PerMonitorV2 = 3,
+    /// <summary>Die Skalierung, die das Tray verlangt; der Wert wie in net10.0.</summary>
+    internal enum HighDpiMode
+    {
+        PerMonitorV2 = 3,
+    }
 }
 
+/// <summary>Im globalen Namensraum: so geht es den gleichnamigen Ergänzungen von Polyfill vor.</summary>
 internal static class FormsKompat
 {
     extension(Application)
@@ -26,6 +28,15 @@ internal static class FormsKompat
 
     [DllImport("user32.dll")]
     private static extern bool SetProcessDpiAwarenessContext(IntPtr kontext);
+
+    extension(Environment)
+    {
+        /// <summary>
+        /// Das Programm selbst. Polyfill gibt das Hauptmodul des Prozesses, unter Mono die Laufzeit
+        /// (mono-sgen), nicht das Programm, das sie ausführt; auf Windows sind beide dasselbe.
+        /// </summary>
+        public static string ProcessPath => System.Reflection.Assembly.GetEntryAssembly().Location;
+    }
 
     extension(TextBox box)
     {

@@ -509,7 +509,7 @@ internal sealed partial class EinstellungenFenster : Form
         try
         {
             // Runs off the UI thread with a 5-second timeout, so the window stays responsive.
-            var antwort = await Task.Run(() => new LeuchtturmPruefer(TimeSpan.FromSeconds(5)).HolenAsync(adresse, CancellationToken.None));
+            var antwort = await Task.Run(() => new LeuchtturmPruefer(TimeSpan.FromSeconds(5)).HolenAsync(adresse));
             if (antwort.Zert == null)
             {
                 LtStatus(antwort.Text, Stil.Fehler);
@@ -1029,9 +1029,7 @@ internal sealed partial class EinstellungenFenster : Form
             System.Windows.Forms.Application.DoEvents(); // Layout-Lauf
             Refresh();
             System.Windows.Forms.Application.DoEvents();
-            using var bild = new Bitmap(Width, Height);
-            DrawToBitmap(bild, new Rectangle(0, 0, Width, Height));
-            bild.Save(Path.Combine(ordner, $"einstellungen-{i + 1}.png"), System.Drawing.Imaging.ImageFormat.Png);
+            StatusFenster.InhaltSpeichern(this, Path.Combine(ordner, $"einstellungen-{i + 1}.png"));
         }
         Hide();
     }

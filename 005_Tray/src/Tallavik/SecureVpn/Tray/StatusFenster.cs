@@ -141,22 +141,36 @@ internal sealed class StatusFenster : Form
         Location = new Point(-5000, -5000);
         Show();
         System.Windows.Forms.Application.DoEvents();
-        using var bild = new Bitmap(ClientSize.Width, ClientSize.Height);
-        foreach (Control c in Controls)
-            Malen(c, bild, c.Location);
-        bild.Save(datei, ImageFormat.Png);
+        InhaltSpeichern(this, datei);
         Hide();
+    }
+
+    /// <summary>Malt den Inhalt eines gezeigten Fensters in eine PNG-Datei.</summary>
+    internal static void InhaltSpeichern(Form fenster, string datei)
+    {
+        using var bild = new Bitmap(fenster.ClientSize.Width, fenster.ClientSize.Height);
+        Kinder(fenster, bild);
+        bild.Save(datei, ImageFormat.Png);
     }
 
     /// <summary>
     /// Malt ein Element und alles darin. Mono malt mit DrawToBitmap nur das Element selbst, Windows
     /// auch das darin; jede Ebene noch einmal zu malen gibt auf beiden dasselbe Bild.
     /// </summary>
-    private static void Malen(Control c, Bitmap bild, Point ort)
+    private static Bitmap Malen(Control c)
     {
-        c.DrawToBitmap(bild, new Rectangle(ort, c.Size));
-        foreach (var kind in c.Controls.Cast<Control>().Reverse().Where(k => k.Visible))
-            Malen(kind, bild, ort + (Size)kind.Location);
+        var bild = new Bitmap(c.Width, c.Height);
+        c.DrawToBitmap(bild, new Rectangle(Point.Empty, c.Size));
+        Kinder(c, bild);
+        return bild;
+    }
+
+    /// <summary>Die sichtbaren Kinder, jedes auf die Fläche seines Elternteils beschnitten.</summary>
+    private static void Kinder(Control c, Bitmap bild)
+    {
+        using var g = Graphics.FromImage(bild);
+        foreach (var kind in c.Controls.Cast<Control>().Reverse().Where(k => k.Visible && k.Width > 0 && k.Height > 0))
+            using (var k = Malen(kind)) g.DrawImageUnscaled(k, kind.Location);
     }
 
     /// <summary>Eine Zeile „Name  Wert“; ohne Wert ist sie ausgeblendet.</summary>
