@@ -172,7 +172,7 @@ static class Befehle
     {
         Pfade.Anlegen();
         // The wish is written atomically so the service never reads a partial file.
-        Pfade.AtomarSchreiben(Pfade.Benutzer, JsonSerializer.Serialize(new { an, von = DateTimeOffset.Now }));
+        Pfade.AtomarSchreiben(Pfade.Benutzer, JsonSerializer.Serialize(new { tunnelAn = an, von = DateTimeOffset.Now }));
         Console.WriteLine("Wunsch gespeichert: Tunnel " + (an ? "ein" : "aus") + " (gilt im Modus standard).");
         return Pruefen();
     }
@@ -238,7 +238,7 @@ static class Befehle
         catch (Exception ex) { Console.WriteLine("config.json: " + ex.Message); }
         // Without a readable configuration the defaults are used, so diagnostics still run.
         k ??= new Konfiguration();
-        var ergebnis = await BueroErkennung.BestimmenAsync(k, bild, new LeuchtturmPruefer());
+        var ergebnis = await BueroErkennung.BestimmenAsync(k, bild, new LeuchtturmPruefer(), default);
         Console.WriteLine($"Ort: {ergebnis.Ort} ({ergebnis.Begruendung})");
         if (ergebnis.Warnung != null) Console.WriteLine("Warnung: " + ergebnis.Warnung);
         foreach (var l in k.Buero.Regeln.SelectMany(r => r.Alle).Select(b => b.Leuchtturm).OfType<Leuchtturm>())
@@ -249,7 +249,7 @@ static class Befehle
 
         // Internetprüfung (Selbstheilung)
         var ziel = k.InternetPruefung.Url;
-        var internetErgebnis = await new InternetPruefung(k.InternetPruefung).PruefenAsync();
+        var internetErgebnis = await new InternetPruefung(k.InternetPruefung).PruefenAsync(default);
         Console.WriteLine($"Internet (Prüfseite {ziel}): {internetErgebnis}");
 
         // Endpunktnamen auflösen (nur bei vorhandenem Tunnel)
@@ -261,7 +261,7 @@ static class Befehle
                 ? new TunnelSystem(new Protokoll(Path.GetTempFileName(), 2 * 1024 * 1024L)).EndpunktHost(t.Name) : null;
             if (host is not null)
             {
-                var auswertung = await DnsAbfrage.AAsync(host, k.EndpunktDns);
+                var auswertung = await DnsAbfrage.AAsync(host, k.EndpunktDns, default);
                 Console.WriteLine($"Endpunkt {t.Name}: {host} = {string.Join(",", auswertung)} (über {string.Join(",", k.EndpunktDns)})");
             }
         }

@@ -61,9 +61,8 @@ internal class Program
                 case "leuchtturm" when args.Length == 2:
                     return await Befehle.LeuchtturmAsync(args[1]);
                 case "übernehmen" or "uebernehmen":
-                    // The flag is inverted here: WireGuard is kept by default and removed only
-                    // when --wireguard-behalten is absent.
-                    return UmstiegBefehl.Ausfuehren(Wert(args, "--tunnel"), behalteWireGuard: !args.Contains("--wireguard-behalten"));
+                    // Without --wireguard-behalten the WireGuard client is removed.
+                    return UmstiegBefehl.Ausfuehren(Wert(args, "--tunnel"), clientEntfernen: !args.Contains("--wireguard-behalten"));
                 case "pipe" when args.Length == 2:
                     return await Befehle.PipeAsync(args[1]);
                 case "wächter" or "waechter":

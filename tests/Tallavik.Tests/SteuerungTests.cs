@@ -22,7 +22,7 @@ public class SteuerungTests : IDisposable
     }
 
     /// <summary>Netz, Internet, Uhr und der Rest der Umgebung; die Lizenz erlaubt.</summary>
-    sealed class Umgebung : INetzSystem, INrpt, ILeuchtturmPruefer, IInternetPruefer, IDnsAufloeser, IMelder, ILizenz
+    internal sealed class Umgebung : INetzSystem, INrpt, ILeuchtturmPruefer, IInternetPruefer, IDnsAufloeser, IMelder, ILizenz
     {
         public string DnsSuffix = "home";
         public InternetZustand Internet = InternetZustand.Frei;

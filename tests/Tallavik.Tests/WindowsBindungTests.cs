@@ -136,7 +136,7 @@ public class NetzTests
     }
 
     /// <summary>Ein HTTPS-Geraet auf 127.0.0.1 mit selbst signiertem Zertifikat.</summary>
-    private sealed class HttpsGeraet : IDisposable
+    internal sealed class HttpsGeraet : IDisposable
     {
         private readonly TcpListener _lauscher = new(IPAddress.Loopback, 0);
         private readonly X509Certificate2 _zert;

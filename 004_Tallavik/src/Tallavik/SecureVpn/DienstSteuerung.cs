@@ -14,7 +14,7 @@ internal static class DienstSteuerung
     /// handles are closed in reverse order of opening, even when a step throws.
     /// </summary>
     public static void Anlegen(string dienst, string anzeige, string beschreibung, string aufruf,
-                               ServiceStartType start, string? abhaengig, bool unrestrictedSid)
+                               Win32.ServiceStartType start, string? abhaengig, bool unrestrictedSid)
     {
         var scm = Win32.OpenSCManager(null, null, Win32.ScmAccessRights.AllAccess);
         if (scm == IntPtr.Zero)

@@ -46,6 +46,23 @@ internal sealed class Steuerdienst : ServiceBase {
         CanStop = true;
     }
 
+    /// <summary>Baut die Steuerung auf, startet Pipe, Dateiwaechter und die Schleife; ohne auf den ersten Durchlauf zu warten.</summary>
+    protected override void OnStart(string[] args) {
+        Pfade.Anlegen();
+        _tunnel = new TunnelSystem(_log);
+        _lizenz = new Lizenzierung(new HttpClient(), Pfade.Lizenz, Pfade.MaschinenKennung(), _log, () => DateTimeOffset.Now, fruehereKennung: Pfade.FruehereKennung());
+        _steuerung = new Steuerung(new SteuerAbhaengigkeiten(_tunnel, new NetzSystem(), new Nrpt(_log), new LeuchtturmPruefer(),
+            k => new InternetPruefung(k.InternetPruefung), new StandardDnsAufloeser(),
+            new WebhookMelder(() => _konfig, Environment.MachineName, _log), _log, () => DateTime.Now, Task.Delay, _lizenz));
+        _ = Task.Run(() => new PipeServer(BearbeitenAsync, _log).LaufenAsync(_ende.Token));
+        _waechter = new FileSystemWatcher(Pfade.Daten) { IncludeSubdirectories = true };
+        _waechter.Created += Datei;
+        _waechter.Changed += Datei;
+        _waechter.Renamed += Datei;
+        _waechter.EnableRaisingEvents = true;
+        _schleife = Task.Run(() => SchleifeAsync(_ende.Token));
+    }
+
     // ----- Pipe -----------------------------------------------------------------
 
     /// <summary>Befehle der Statusleiste (Schnittstelle 15.1). Jeder Befehl wird vor der Ausfuehrung gegen die Konfiguration geprueft (konzept.md 9.2.1/11.1): wer einen Tunnel bestellen darf, entscheidet nur der Dienst.</summary>
@@ -59,16 +76,16 @@ internal sealed class Steuerdienst : ServiceBase {
         }
 
         switch (a.Befehl) {
-            case PipeBefehl.TunnelAn:
-            case PipeBefehl.TunnelAus:
-                var an = a.Befehl == PipeBefehl.TunnelAn;
+            case PipeBefehl.Ein:
+            case PipeBefehl.Aus:
+                var an = a.Befehl == PipeBefehl.Ein;
                 // Only the wish is stored here; the loop reads it back through BenutzerWunsch on
                 // the next pass, which Anstossen starts early.
                 Pfade.AtomarSchreiben(Pfade.Benutzer, JsonSerializer.Serialize(new { tunnelAn = an, zeit = DateTimeOffset.Now, von = benutzer }));
                 _log.Schreiben($"Tray ({benutzer}): Tunnel {(an ? "ein" : "aus")}");
                 Anstossen();
                 break;
-            case PipeBefehl.Neuverbinden:
+            case PipeBefehl.NeuVerbinden:
                 // konzept.md 11.1.1: Neu verbinden hoechstens einmal je Minute
                 if (DateTime.Now - _letztesNeuVerbinden < TimeSpan.FromSeconds(60)) {
                     return Task.FromResult(new PipeAntwort { Fehler = "Bitte einen Moment warten, die Verbindung wird gerade neu aufgebaut.", Status = TrayStatus() });
@@ -89,7 +106,7 @@ internal sealed class Steuerdienst : ServiceBase {
         // Read once into a local so that the null check and the use see the same snapshot.
         var status = _status;
         return status is null
-            ? new TrayStatus { Anzeige = "Wird gestartet …", Zustand = TrayZustand.Offline }
+            ? new TrayStatus { Anzeige = "Wird gestartet …", Zustand = TrayZustand.Aufbau }
             : Berechtigung.TrayStatusAus(status, _konfig);
     }
 

@@ -2,6 +2,8 @@ using Tallavik.SecureVpn.Core;
 
 using System.ServiceProcess;
 using Tunnel.Driver;
+using Adapter = Tunnel.Driver.Adapter;
+using TimeoutException = System.TimeoutException;
 
 namespace Tallavik.SecureVpn;
 
@@ -93,19 +95,19 @@ internal sealed class TunnelSystem(Protokoll log) : ITunnelSystem {
         using var sc = new ServiceController(Dienstname(name));
         // StartPending already counts as running; any other status is reported as present but not
         // running.
-        if (sc.Status is not (ServiceControllerStatus.StartPending or ServiceControllerStatus.Running)) return new TunnelIst(true, false);
+        if (sc.Status is not (ServiceControllerStatus.StartPending or ServiceControllerStatus.Running)) return new TunnelIst(true, false, null, null, null, 0, 0);
 
         try {
             // der erste Peer des Adapters; ohne Peer gibt es keinen Handshake
             var peer = new Adapter(name).GetConfiguration().Peers.FirstOrDefault();
-            if (peer is null) return new TunnelIst(true, true, null);
+            if (peer is null) return new TunnelIst(true, true, null, null, null, 0, 0);
 
             // noch kein Handshake: LastHandshake steht auf DateTime.MinValue oder vor dem Jahr 2000
             int? handshakeAlter = peer.LastHandshake is { } hs && hs != DateTime.MinValue && hs.Year >= 2000
                 ? (int)Math.Max(0, (DateTime.UtcNow - hs).TotalSeconds) : null;
             return new TunnelIst(true, true, handshakeAlter, peer.Endpoint?.Address, peer.Endpoint?.ToString(), peer.RxBytes, peer.TxBytes);
         } catch {
-            return new TunnelIst(true, true, null);
+            return new TunnelIst(true, true, null, null, null, 0, 0);
         }
     }
 
@@ -122,7 +124,7 @@ internal sealed class TunnelSystem(Protokoll log) : ITunnelSystem {
         if (sc.Status == ServiceControllerStatus.Stopped) return;
         // A service that is already stopping is not told to stop again; the code only waits for
         // it.
-        if (sc.Status != ServiceControllerStatus.Stopping) sc.Stop();
+        if (sc.Status != ServiceControllerStatus.StopPending) sc.Stop();
         await WartenAsync(sc, ServiceControllerStatus.Stopped, ct);
     }
 
