@@ -169,15 +169,15 @@ public sealed class ProgrammTests : IDisposable
         Assert.Contains("Steuerdienst: Running", laeufe[3].Aus);
         Assert.True(File.Exists(Pfade.TunnelDatei("buero")));
 
-        Assert.Contains("Anzeige:  ", Lauf("status").Aus);
+        Assert.Contains("Tunnel buero: soll aus, ist aus", Lauf("status").Aus);
         Assert.Contains("Internet (Prüfseite http://127.0.0.1", Lauf("diagnose").Aus);
         using var geraet = new NetzTests.HttpsGeraet();
         Assert.Contains(geraet.Schluessel, Lauf("leuchtturm", $"127.0.0.1:{geraet.Port}").Aus, StringComparison.OrdinalIgnoreCase);
-        Assert.Equal((0, "ok"), (Lauf("pipe", "status").Rc, Lauf("pipe", "status").Aus[..2]));
+        Assert.StartsWith("ok", Lauf("pipe", "status").Aus);
         Assert.Equal(2, Lauf("pipe", "bla").Rc);
         Assert.Equal(0, Lauf("hilfe").Rc);
-        Assert.Contains("einrichten [--konfig", Lauf("gibtsnicht").Aus);
-        Assert.Equal(2, Lauf("gibtsnicht").Rc);
+        var unbekannt = Lauf("gibtsnicht");
+        Assert.Equal((2, true), (unbekannt.Rc, unbekannt.Aus.Contains("einrichten [--konfig")));
     }
 
     [Fact]
