@@ -1,6 +1,6 @@
 // Stellvertreter fuer X509CertificateLoader (Microsoft.Bcl.Cryptography), nur unter Mono (net48
 // ausserhalb von Windows): das Paket liest Zertifikate auf net48 ueber crypt32.dll
-// (CryptQueryObject), die es hier nicht gibt. Mono liest DER selbst.
+// (CryptQueryObject), die der Stellvertreter crypt32.c nicht hat. Mono liest DER selbst.
 namespace System.Security.Cryptography.X509Certificates;
 
 internal static class X509CertificateLoader
