@@ -19,7 +19,7 @@ internal static class UmstiegBefehl
 
     /// <param name="clientEntfernen">true: WireGuard-Client automatisch deinstallieren (unbeaufsichtigt).
     /// false: der Client bleibt installiert.</param>
-    public static int Ausfuehren(string wunsch, bool clientEntfernen)
+    public static int Ausfuehren(string? wunsch, bool clientEntfernen)
     {
         // The stored WireGuard files can only be decrypted under the SYSTEM account, so any other
         // caller stops with 5.
