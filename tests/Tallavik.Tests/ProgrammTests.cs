@@ -3,6 +3,7 @@ using System.Reflection;
 using System.ServiceProcess;
 using System.Text;
 using System.Text.Json;
+using Microsoft.Win32;
 using Tallavik.SecureVpn;
 using Tallavik.SecureVpn.Core;
 
@@ -55,6 +56,7 @@ public sealed class ProgrammTests : IDisposable
         }
         Directory.Delete(_ordner, true);
         Directory.Delete(_zustand, true);
+        if (Directory.Exists("WireGuard")) Directory.Delete("WireGuard", true);
     }
 
     [System.Runtime.InteropServices.DllImport("libc")] private static extern int setenv(string name, string wert, int ersetzen);
@@ -212,5 +214,101 @@ public sealed class ProgrammTests : IDisposable
             Assert.Contains("Endpoint = 127.0.0.1:51822", Dpapi.Entschluesseln(File.ReadAllBytes(Pfade.TunnelDatei("buero")), "buero"));
         }
         finally { prozess.SetValue(null, vorher); }
+    }
+
+    private const string WireGuardProdukt = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{6A3B1C2D-0000-4000-8000-000000000001}";
+
+    private static string? Bild(string dienst) =>
+        Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\" + dienst, "ImagePath", null) as string;
+
+    [Fact]
+    public void InstallierenUndDeinstallieren()
+    {
+        Assert.Equal(0, Lauf("installieren").Rc);
+        Assert.Equal($"\"{Starter}\" /dienst", Bild(Pfade.Steuerdienst));
+        Assert.Equal("restart/5000/restart/10000/restart/60000", Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\" + Pfade.Steuerdienst, "FailureActions", null));
+        Assert.True(File.Exists(Path.Combine(_zustand, "aufgaben", Befehle.WaechterName + ".xml")));
+        Assert.Contains("Steuerdienst: Running", Lauf("status").Aus);
+        Assert.StartsWith("ok", Lauf("pipe", "status").Aus);
+        DienstSteuerung.Anlegen(TunnelSystem.Dienstname("buero"), "", "", $"\"{Starter}\" /tunnel \"{Pfade.TunnelDatei("buero")}\"", Tunnel.Win32.ServiceStartType.Demand, null, false);
+
+        Assert.Equal(0, Lauf("deinstallieren", "--alles").Rc);
+        Assert.Empty(ServiceController.GetServices());
+        Assert.Empty(Directory.GetFiles(Path.Combine(_zustand, "aufgaben")));
+        Assert.False(Directory.Exists(Pfade.Daten));
+    }
+
+    [Fact]
+    public void WaechterStartetDenDienstUndLaesstEinenDeaktiviertenStehen()
+    {
+        Assert.Equal(3, Befehle.Waechter());
+        DienstSteuerung.Anlegen(Pfade.Steuerdienst, "TALLAVIK Secure VPN", "", $"\"{Starter}\" /dienst", Tunnel.Win32.ServiceStartType.Demand, null, false);
+        using var dienst = new ServiceController(Pfade.Steuerdienst);
+        Assert.Equal(0, Befehle.Waechter());
+        Assert.Equal(ServiceControllerStatus.Running, dienst.Status);
+
+        dienst.Stop();
+        dienst.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(25));
+        using (var k = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\" + Pfade.Steuerdienst)) k.SetValue("Start", 4);
+        Assert.Equal(0, Befehle.Waechter());
+        dienst.Refresh();
+        Assert.Equal(ServiceControllerStatus.Stopped, dienst.Status);
+    }
+
+    /// <summary>Der WireGuard-Client, wie uebernehmen ihn vorfindet: je Tunnel die DPAPI-Datei unter
+    /// Program Files (unter Linux leer, also im Arbeitsordner) und ein Dienst mit wireguard.exe, ein
+    /// Tunnel mit * laeuft; dazu der Eintrag zum Deinstallieren.</summary>
+    private void WireGuardClient(params string[] tunnel)
+    {
+        var ordner = Directory.CreateDirectory(Path.Combine("WireGuard", "Data", "Configurations")).FullName;
+        var wireguard = Datei("wireguard.exe", "#!/bin/sh\nexec sleep 60\n");
+        File.SetUnixFileMode(wireguard, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        using (var k = Registry.LocalMachine.CreateSubKey(WireGuardProdukt)) k.SetValue("DisplayName", "WireGuard");
+        foreach (var t in tunnel)
+        {
+            var datei = Path.Combine(ordner, t.TrimEnd('*') + ".conf.dpapi");
+            File.WriteAllBytes(datei, Dpapi.Verschluesseln(Conf, t.TrimEnd('*')));
+            DienstSteuerung.Anlegen(TunnelSystem.Dienstname(t.TrimEnd('*')), "WireGuard", "", $"\"{wireguard}\" /tunnelservice \"{datei}\"", Tunnel.Win32.ServiceStartType.Demand, null, false);
+            if (t.EndsWith('*')) new ServiceController(TunnelSystem.Dienstname(t.TrimEnd('*'))).Start();
+        }
+    }
+
+    [Theory]
+    [InlineData("buero", true, "buero")]
+    [InlineData("buero,home*", false, "home")]
+    public void UebernehmenVomWireGuardClient(string bestand, bool clientEntfernen, string ziel)
+    {
+        WireGuardClient(bestand.Split(','));
+        var eigen = TunnelSystem.Dienstname("eigen");
+        DienstSteuerung.Anlegen(eigen, "", "", $"\"{Starter}\" /tunnel \"{Pfade.TunnelDatei("eigen")}\"", Tunnel.Win32.ServiceStartType.Demand, null, false);
+        // Die neue config.json nennt die Vorgaben (Lizenzserver, Internet-Pruefung), keine Adresse auf
+        // 127.0.0.1: das HTTP des Dienstes geht an den Lizenzserver-Platzhalter als Proxy, der ablehnt.
+        Environment.SetEnvironmentVariable("ALL_PROXY", $"http://127.0.0.1:{_port}");
+        using var dienst = DienstStarten();
+        Environment.SetEnvironmentVariable("ALL_PROXY", null);
+
+        Assert.Equal(0, UmstiegBefehl.Ausfuehren(null, clientEntfernen));
+
+        // Die Dienste des Clients sind weg, der eigene Tunneldienst bleibt.
+        Assert.All(ServiceController.GetServices(), s => Assert.Contains(Starter, Bild(s.ServiceName)));
+        Assert.NotNull(Bild(eigen));
+        Assert.Equal(bestand.Split(',').Length, Directory.GetFiles(Path.Combine(Pfade.Daten, "sicherung"), "*.conf.dpapi", SearchOption.AllDirectories).Length);
+        Assert.Contains("Endpoint = 127.0.0.1:51999", Dpapi.Entschluesseln(File.ReadAllBytes(Pfade.TunnelDatei(ziel)), ziel));
+        Assert.Equal(ziel, Konfiguration.Laden(File.ReadAllText(Pfade.Konfig)).Tunnel.Single().Name);
+        using var produkt = Registry.LocalMachine.OpenSubKey(WireGuardProdukt);
+        Assert.Equal(clientEntfernen, produkt is null);
+    }
+
+    [Fact]
+    public void UebernehmenLehntEinenUngueltigenNamenAb()
+    {
+        WireGuardClient("alt tunnel*");
+
+        Assert.Contains("ungültig", Assert.Throws<InvalidOperationException>(() => UmstiegBefehl.Ausfuehren(null, true)).Message);
+        // Nichts geaendert: der Client laeuft weiter und bleibt installiert.
+        using var wg = new ServiceController(TunnelSystem.Dienstname("alt tunnel"));
+        Assert.Equal(ServiceControllerStatus.Running, wg.Status);
+        Assert.NotNull(Registry.LocalMachine.OpenSubKey(WireGuardProdukt));
+        Assert.False(File.Exists(Pfade.Konfig));
     }
 }
