@@ -16,7 +16,7 @@ namespace Tallavik.Tray.Tests;
 /// und schreiben config.json im festen Datenordner, darum nacheinander.
 /// </summary>
 [Collection("System")]
-public class TrayTests : IDisposable
+public partial class TrayTests : IDisposable
 {
     private const string Beispiel = """
         { "kunde": "Muster GmbH", "modus": "auto",
@@ -48,14 +48,13 @@ public class TrayTests : IDisposable
         Assert.Same(Symbole.Fuer(TrayZustand.KeinDienst, groesse), symbol.Icon);
 
         // Zehn Abfragen ohne Antwort (etwa 30 s): der Hinweis auf den Support.
-        var uebernehmen = typeof(TrayKontext).GetMethod("Uebernehmen", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        for (int i = 1; i < 10; i++) uebernehmen.Invoke(tray, [new PipeAntwort { Fehler = "keine Antwort" }]);
+        for (int i = 1; i < 10; i++) Uebernehmen(tray, new PipeAntwort { Fehler = "keine Antwort" });
         Assert.Contains(Application.OpenForms.Cast<Form>(),
             b => b.Text == "Dienst nicht erreichbar. Bitte wenden Sie sich an support@vpn-hilfe.example.");
 
         // Der Dienst meldet sich: Symbol, Hinweis und Menü folgen.
-        uebernehmen.Invoke(tray, [new PipeAntwort { Status = new TrayStatus
-            { Zustand = TrayZustand.Verbunden, Anzeige = "Verbunden", TunnelAn = true, DarfSchalten = true } }]);
+        Uebernehmen(tray, new PipeAntwort { Status = new TrayStatus
+            { Zustand = TrayZustand.Verbunden, Anzeige = "Verbunden", TunnelAn = true, DarfSchalten = true } });
         Assert.Same(Symbole.Fuer(TrayZustand.Verbunden, groesse), symbol.Icon);
         Assert.Contains(Application.OpenForms.Cast<Form>(), b => b.Text == "Verbunden.");
         Assert.Equal("Ausschalten", Feld<ToolStripMenuItem>(tray, "_menuSchalter").Text);
@@ -68,18 +67,10 @@ public class TrayTests : IDisposable
     {
         var datei = Path.Combine(_ordner, "lizenz.svpn");
         if (inhalt is not null) File.WriteAllText(datei, inhalt);
-        string? meldung = null;
-        using var schliessen = new System.Windows.Forms.Timer { Interval = 100 };
-        schliessen.Tick += (_, _) =>
-        {
-            // Monos MessageBox ist ein Fenster; ihr Text steht in msgbox_text.
-            if (Application.OpenForms.Cast<Form>().LastOrDefault() is not { } box) return;
-            meldung = Feld<string>(box, "msgbox_text");
-            box.Close();
-        };
-        schliessen.Start();
+        var meldungen = new List<string>();
+        using var antworten = Beantworten(meldungen, DialogResult.OK);
         Assert.Equal(1, Programm("--lizenz", datei));
-        Assert.Contains(grund, meldung);
+        Assert.Contains(grund, meldungen.Single());
     });
 
     [Fact]
@@ -212,17 +203,36 @@ public class TrayTests : IDisposable
         fehler?.Throw();
     }
 
-    private static void Warten(Func<bool> bis)
+    private static void Warten(Func<bool> bis, [System.Runtime.CompilerServices.CallerLineNumber] int zeile = 0)
     {
         for (var ende = DateTime.Now.AddSeconds(20); !bis(); Thread.Sleep(20))
         {
-            Assert.True(DateTime.Now < ende, "nicht eingetreten");
+            Assert.True(DateTime.Now < ende, $"nicht eingetreten (Zeile {zeile})");
             Application.DoEvents();
         }
     }
 
+    /// <summary>Beantwortet jede Meldung mit <paramref name="antwort"/> und merkt sich ihren Text.</summary>
+    private static System.Windows.Forms.Timer Beantworten(List<string> texte, DialogResult antwort)
+    {
+        var takt = new System.Windows.Forms.Timer { Interval = 100 };
+        takt.Tick += (_, _) =>
+        {
+            // Monos MessageBox ist ein Fenster; ihr Text steht in msgbox_text.
+            if (Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == "MessageBoxForm") is not { DialogResult: DialogResult.None } box) return;
+            texte.Add(Feld<string>(box, "msgbox_text"));
+            box.DialogResult = antwort;
+        };
+        takt.Start();
+        return takt;
+    }
+
     private static int Programm(params string[] args) =>
         (int)typeof(StatusFenster).Assembly.EntryPoint!.Invoke(null, [args])!;
+
+    /// <summary>Eine Antwort des Dienstes, wie das Tray sie von der Pipe übernimmt.</summary>
+    private static void Uebernehmen(TrayKontext tray, PipeAntwort a) =>
+        typeof(TrayKontext).GetMethod("Uebernehmen", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(tray, [a]);
 
     private static EinstellungenFenster Fenster()
     {
