@@ -102,6 +102,8 @@ public partial class TrayTests
         var datei = Path.Combine(_ordner, "buero.conf");
         File.WriteAllText(datei, "[Interface]\nPrivateKey = yAnz5TF+lXXJte14tji3zlMNq+hd2rYUIgJBgB3fBmk=\nAddress = 10.9.0.2/32\n\n" +
             "[Peer]\nPublicKey = xTIBA5rboUvnH4htodjb6e697QjLERt1NAB4mZqp8Dg=\nAllowedIPs = 10.0.0.0/8\nEndpoint = 127.0.0.1:51999\n");
+        // Monos Dateiauswahl beginnt auf dem Schreibtisch und meldet sonst, dass es ihn nicht gibt.
+        Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop, Environment.SpecialFolderOption.DoNotVerify));
         using var f = Fenster();
         Feld<Navigation>(f, "_nav").Aktuell = 1;
         using var waehlen = new System.Windows.Forms.Timer { Interval = 100 };
