@@ -196,7 +196,7 @@ internal sealed class TrayKontext : ApplicationContext
     private void Uebernehmen(PipeAntwort a)
     {
         _status = a.Status;
-        // No status means the service did not answer, which is shown as the Dienst state.
+        // No status means the service did not answer, which is shown as the KeinDienst state.
         TrayZustand z = a.Status?.Zustand ?? TrayZustand.KeinDienst;
         string anzeige = a.Status?.Anzeige ?? "Dienst nicht erreichbar";
         _zustand = z;
