@@ -54,11 +54,15 @@ public sealed class NetzSystem : INetzSystem
     public static bool IstTunnelAdapter(NetworkInterface n) =>
         n.Description.StartsWith("WireGuard", StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>TCP-Verbindung zum Pruefziel, hoechstens drei Sekunden; ein Abbruch von aussen geht weiter.</summary>
-    public async Task<bool> PruefzielAsync(string host, int port, CancellationToken ct)
+    /// <summary>TCP-Verbindung zum Pruefziel, hoechstens drei Sekunden.</summary>
+    public Task<bool> PruefzielAsync(string host, int port, CancellationToken ct)
+        => VerbindenAsync(host, port, TimeSpan.FromSeconds(3), ct);
+
+    /// <summary>TCP-Verbindung, hoechstens fuer die Zeitspanne; ein Abbruch von aussen geht weiter.</summary>
+    internal static async Task<bool> VerbindenAsync(string host, int port, TimeSpan zeit, CancellationToken ct)
     {
         using var kurz = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        kurz.CancelAfter(TimeSpan.FromSeconds(3));
+        kurz.CancelAfter(zeit);
         using var tcp = new TcpClient();
         try
         {

@@ -61,21 +61,8 @@ public sealed class Netzlaufwerke : ILaufwerkSystem
     }
 
     /// <summary>TCP-Verbindung zum SMB-Port des Servers, hoechstens fuer die Zeitspanne.</summary>
-    public async Task<bool> ServerErreichbarAsync(string server, TimeSpan zeit, CancellationToken ct)
-    {
-        using var kurz = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        kurz.CancelAfter(zeit);
-        using var tcp = new TcpClient();
-        try
-        {
-            await tcp.ConnectAsync(server, SmbPort, kurz.Token);
-            return true;
-        }
-        catch when (!ct.IsCancellationRequested)
-        {
-            return false;
-        }
-    }
+    public Task<bool> ServerErreichbarAsync(string server, TimeSpan zeit, CancellationToken ct)
+        => NetzSystem.VerbindenAsync(server, SmbPort, zeit, ct);
 
     /// <summary>Die Adressen des Servers; leer, wenn der Name unbekannt ist.</summary>
     public async Task<IReadOnlyList<IPAddress>> AufloesenAsync(string server, CancellationToken ct)
