@@ -17,6 +17,8 @@ public sealed class LaufwerkPruefung
     private readonly TimeSpan _pause;
     /// <summary>Laufwerke, deren Wiederherstellung fehlschlug, mit dem Ende ihrer Pause.</summary>
     private readonly Dictionary<string, DateTime> _pausiertBis = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Laufwerke, die die Reparatur entfernt und nicht wieder angelegt hat; ihre Sicherung bleibt.</summary>
+    private readonly HashSet<string> _entfernt = new(StringComparer.OrdinalIgnoreCase);
 
     public LaufwerkPruefung(ILaufwerkSystem system, Action<string> log, TimeSpan? zeitlimit = null, TimeSpan? pause = null)
     {
@@ -46,6 +48,12 @@ public sealed class LaufwerkPruefung
         foreach (var s in _system.Sicherungen())
         {
             if (gespeichert.Any(l => string.Equals(l.Buchstabe, s.Buchstabe, StringComparison.OrdinalIgnoreCase))) continue;
+            if (_entfernt.Contains(s.Buchstabe))
+            {
+                var (e, grund) = Anlegen(s, pauseAufheben);
+                _log($"Laufwerke ({anlass}): {s.Buchstabe} {s.Pfad} {e}{grund}");
+                continue;
+            }
             _system.SicherungLoeschen(s);
             _log($"Laufwerke ({anlass}): {s.Buchstabe} {s.Pfad} {LaufwerkErgebnis.Entfallen}");
         }
@@ -62,23 +70,35 @@ public sealed class LaufwerkPruefung
             var ips = await _system.AufloesenAsync(server, ct);
             return (LaufwerkErgebnis.ServerNichtErreichbar, ips.Count == 0 ? " (Name unbekannt)" : $" ({string.Join(", ", ips)})");
         }
-        if (!pauseAufheben && _pausiertBis.TryGetValue(l.Buchstabe, out var bis) && DateTime.Now < bis)
-            return (LaufwerkErgebnis.Pausiert, $" bis {bis:HH:mm}");
+        if (Pause(l, pauseAufheben) is { } pause) return pause;
 
         int code = _system.Wiederherstellen(l);
         if (code == 0) return Gelungen(l, LaufwerkErgebnis.Wiederhergestellt);
         if (code != BereitsBelegt) return Fehlschlag(l, LaufwerkErgebnis.NichtWiederhergestellt, code);
         // Fehler 85: eine tote Verbindung hält den Buchstaben. Sitzung beenden, entfernen, neu anlegen;
-        // die Sicherung oben bewahrt die Angaben.
+        // die Sicherung oben bewahrt die Angaben, bis das Anlegen gelingt.
         _system.SitzungTrennen(l);
         _system.Entfernen(l);
-        code = _system.Anlegen(l);
+        _entfernt.Add(l.Buchstabe);
+        return Anlegen(l, true);
+    }
+
+    /// <summary>Legt ein von der Reparatur entferntes Laufwerk (neu) an.</summary>
+    private (LaufwerkErgebnis, string) Anlegen(Laufwerk l, bool pauseAufheben)
+    {
+        if (Pause(l, pauseAufheben) is { } pause) return pause;
+        int code = _system.Anlegen(l);
         return code == 0 ? Gelungen(l, LaufwerkErgebnis.Repariert) : Fehlschlag(l, LaufwerkErgebnis.NichtRepariert, code);
     }
+
+    private (LaufwerkErgebnis, string)? Pause(Laufwerk l, bool pauseAufheben) =>
+        !pauseAufheben && _pausiertBis.TryGetValue(l.Buchstabe, out var bis) && DateTime.Now < bis
+            ? (LaufwerkErgebnis.Pausiert, $" bis {bis:HH:mm}") : null;
 
     private (LaufwerkErgebnis, string) Gelungen(Laufwerk l, LaufwerkErgebnis e)
     {
         _pausiertBis.Remove(l.Buchstabe);
+        _entfernt.Remove(l.Buchstabe);
         return (e, "");
     }
 

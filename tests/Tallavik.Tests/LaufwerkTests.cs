@@ -14,15 +14,15 @@ public class LaufwerkTests
         public List<string> Aufrufe = [];
         int Code(string was) { Aufrufe.Add(was); return Codes.GetValueOrDefault(was); }
 
-        public IReadOnlyList<Laufwerk> Gespeicherte() => Liste;
+        public IReadOnlyList<Laufwerk> Gespeicherte() => Liste.ToList();
         public Task<bool> ZugriffAsync(Laufwerk l, TimeSpan zeit, CancellationToken ct) => Task.FromResult(false);
         public Task<bool> ServerErreichbarAsync(string server, TimeSpan zeit, CancellationToken ct) => Task.FromResult(Erreichbar);
         public Task<IReadOnlyList<IPAddress>> AufloesenAsync(string server, CancellationToken ct) =>
             Task.FromResult<IReadOnlyList<IPAddress>>([IPAddress.Parse("10.0.0.5")]);
         public int Wiederherstellen(Laufwerk l) => Code("Wiederherstellen");
         public int SitzungTrennen(Laufwerk l) => Code("SitzungTrennen");
-        public int Entfernen(Laufwerk l) => Code("Entfernen");
-        public int Anlegen(Laufwerk l) => Code("Anlegen");
+        public int Entfernen(Laufwerk l) { Liste.RemoveAll(g => g.Buchstabe == l.Buchstabe); return Code("Entfernen"); }
+        public int Anlegen(Laufwerk l) { int c = Code("Anlegen"); if (c == 0) Liste.Add(l); return c; }
         public void SicherungSchreiben(Laufwerk l) { Gesichert.RemoveAll(s => s.Buchstabe == l.Buchstabe); Gesichert.Add(l); }
         public void SicherungLoeschen(Laufwerk l) => Gesichert.Remove(l);
         public IReadOnlyList<Laufwerk> Sicherungen() => Gesichert.ToList();
@@ -52,6 +52,22 @@ public class LaufwerkTests
         await new LaufwerkPruefung(s, log.Add).PruefenAsync("Verbindung", default, true);
         Assert.Empty(s.Sicherungen());
         Assert.Equal([@"Laufwerke (Verbindung): Z: \\srv\daten Entfallen"], log);
+    }
+
+    [Fact]
+    public async Task MisslungeneReparaturWirdAusDerSicherungNachgeholt()
+    {
+        var s = new Attrappe { Liste = [Z], Codes = { ["Wiederherstellen"] = 85, ["Anlegen"] = 53 } };
+        var log = new List<string>();
+        var p = new LaufwerkPruefung(s, log.Add);
+        await p.PruefenAsync("Verbindung", default, true);
+        Assert.Empty(s.Liste);
+        s.Codes["Anlegen"] = 0;
+        await p.PruefenAsync("Netzwechsel", default, true);
+        Assert.Equal([@"Laufwerke (Verbindung): Z: \\srv\daten NichtRepariert (Fehler 53)",
+            @"Laufwerke (Netzwechsel): Z: \\srv\daten Repariert"], log);
+        Assert.Equal(@"FIRMA\anna", Assert.Single(s.Liste).Benutzer);
+        Assert.Single(s.Sicherungen());
     }
 
     [Fact]
