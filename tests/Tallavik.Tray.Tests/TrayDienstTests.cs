@@ -23,6 +23,7 @@ public partial class TrayTests
         Directory.CreateDirectory(Path.Combine(netz, "freigaben", "127.0.0.1", "daten"));
         new Netzlaufwerke(Path.Combine(_ordner, "sicherung.json")).Anlegen(new Laufwerk { Buchstabe = "Z:", Pfad = @"\\127.0.0.1\daten" });
         Directory.Delete(Path.Combine(netz, "verbunden"), true);
+        File.Delete(TrayKontext.LaufwerkProtokoll()); // keine Zeile aus einem früheren Lauf
         var smb = new TcpListener(IPAddress.Loopback, 445);
         smb.Start();
         try
@@ -59,8 +60,9 @@ public partial class TrayTests
             using (Beantworten(meldungen, DialogResult.OK)) Menue("Über TALLAVIK Secure VPN").PerformClick();
             Assert.StartsWith("TALLAVIK Secure VPN 0.3.12", meldungen.Single());
 
-            Warten(() => Directory.Exists(Path.Combine(netz, "verbunden", "Z")));
-            Assert.EndsWith(@"Laufwerke (Verbindung): Z: \\127.0.0.1\daten Wiederhergestellt", File.ReadLines(TrayKontext.LaufwerkProtokoll()).Last());
+            // Das Protokoll wird erst nach dem Wiederherstellen geschrieben.
+            Warten(() => Directory.Exists(Path.Combine(netz, "verbunden", "Z")) && File.Exists(TrayKontext.LaufwerkProtokoll())
+                && Lesen(TrayKontext.LaufwerkProtokoll()).Contains(@"Laufwerke (Verbindung): Z: \\127.0.0.1\daten Wiederhergestellt"));
         }
         finally { smb.Stop(); }
     });
@@ -137,6 +139,13 @@ public partial class TrayTests
     });
 
     private static void Hinweis(string text) => Warten(() => Application.OpenForms.Cast<Form>().Any(b => b.Text == text));
+
+    /// <summary>Liest ein Protokoll, ohne den Schreiber zu sperren.</summary>
+    private static string Lesen(string datei)
+    {
+        using var r = new StreamReader(new FileStream(datei, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        return r.ReadToEnd();
+    }
 
     /// <summary>
     /// Der Dienst, wie das README ihn startet (das Programm liegt neben den Tests), mit dem
