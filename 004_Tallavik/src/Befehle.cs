@@ -136,6 +136,11 @@ static class Befehle
         if (konfig != null) Tallavik.SecureVpn.Core.Konfiguration.Laden(File.ReadAllText(konfig));
         if (lizenz != null) Tallavik.SecureVpn.Core.LizenzDatei.Lesen(File.ReadAllText(lizenz));
         if (tunnel != null && !File.Exists(tunnel)) throw new FileNotFoundException("Tunnel-Datei fehlt: " + tunnel);
+        // Name und Inhalt des Tunnels wie beim Import, hier aber vor jeder Änderung.
+        if (tunnel != null && !TunnelKonfig.NameGueltig(Path.GetFileNameWithoutExtension(tunnel))) throw new ArgumentException($"Name '{Path.GetFileNameWithoutExtension(tunnel)}' ungültig");
+        var befunde = tunnel == null ? [] : WgKonfig.Pruefen(WgKonfig.Bereinigen(File.ReadAllText(tunnel))).Where(f => !f.StartsWith("mehr als")).ToList();
+        foreach (var f in befunde) Console.WriteLine("Hinweis: " + f);
+        if (befunde.Count > 0) return 1;
         var rc = 0;
         if (konfig != null) rc = Math.Max(rc, Konfig(konfig));
         // Import returns 1 only when its checks reject the file; any other value, including the
@@ -256,9 +261,9 @@ static class Befehle
         foreach (var t in k.Tunnel)
         {
             // The endpoint host is read only for a tunnel with a file and only when running as
-            // system; the log goes to a new temporary file.
+            // system; the log goes to the service log.
             var host = File.Exists(Pfade.TunnelDatei(t.Name)) && Pfade.IstSystem()
-                ? new TunnelSystem(new Protokoll(Path.GetTempFileName(), 2 * 1024 * 1024L)).EndpunktHost(t.Name) : null;
+                ? new TunnelSystem(new Protokoll(Pfade.Log, 2 * 1024 * 1024L)).EndpunktHost(t.Name) : null;
             if (host is not null)
             {
                 var auswertung = await DnsAbfrage.AAsync(host, k.EndpunktDns, default);

@@ -287,7 +287,8 @@ public sealed class ProgrammTests : IDisposable
         using var dienst = DienstStarten();
         Environment.SetEnvironmentVariable("ALL_PROXY", null);
 
-        Assert.Equal(0, UmstiegBefehl.Ausfuehren(null, clientEntfernen));
+        // Durch das Programm, wie der Benutzer es aufruft: --wireguard-behalten laesst den Client stehen.
+        Assert.Equal(0, Lauf(clientEntfernen ? ["uebernehmen"] : ["uebernehmen", "--wireguard-behalten"]).Rc);
 
         // Die Dienste des Clients sind weg, der eigene Tunneldienst bleibt.
         Assert.All(ServiceController.GetServices(), s => Assert.Contains(Starter, Bild(s.ServiceName)));

@@ -84,8 +84,9 @@ internal sealed class PipeServer {
                 await pipe.WriteAsync(roh, zeit.Token);
                 await pipe.FlushAsync(zeit.Token);
                 // This waits until the client has read the reply, so disposing the pipe does not
-                // cut it off.
-                pipe.WaitForPipeDrain();
+                // cut it off; once the limit has passed, disconnecting ends the wait.
+                using (zeit.Token.Register(() => { try { pipe.Disconnect(); } catch (Exception) { } }))
+                    pipe.WaitForPipeDrain();
             } catch (Exception) { /* Verbindung abgebrochen – der Dienst bleibt bereit */ }
         }
     }
