@@ -49,6 +49,7 @@ public sealed class Steuerung
         Konfiguration k, bool? benutzerWunschAn, CancellationToken ct)
     {
         var jetzt = ft.Jetzt();
+        var neuVerbinden = _neuVerbinden;
         var netz = ft.Netz.Erfassen();
         OrtErgebnis ort = await BueroErkennung.BestimmenAsync(k, netz, ft.Leuchtturm, ct);
 
@@ -132,8 +133,9 @@ public sealed class Steuerung
             ts.TxBytes = ist.TxBytes;
             ts.LetzterNeustart = _letzterNeustart.TryGetValue(tk.Name, out var ln) ? ln : null;
         }
-        // Reset only after all tunnels, so one request restarts every running tunnel in this pass.
-        _neuVerbinden = false;
+        // Reset only after all tunnels, so one request restarts every running tunnel in this pass;
+        // a request made during the pass stays for the next one.
+        if (neuVerbinden) _neuVerbinden = false;
         ergebnis.Internet = internet?.Zustand.ToString().ToLowerInvariant() ?? "ungeprueft";
         ergebnis.AnmeldeUrl = internet?.Zustand == InternetZustand.Anmeldeseite ? internet.AnmeldeUrl : null;
         ergebnis.Anzeige = lizenz.Erlaubt ? AnzeigeText(k, ort.Ort, soll, internet, ergebnis.Tunnel) : lizenz.Text;

@@ -6,7 +6,8 @@ public enum Modus { Standard, Auto }
 /// Plan für den Umzug vom WireGuard-Client (vorhandene Tunnel) auf TALLAVIK Secure VPN: ein Tunnel
 /// wird übernommen, unter seinem Namen oder dem aus config.json.
 /// Gibt es noch keine config.json, entsteht eine aus dem Bestand: Modus Standard, Schalten erlaubt, der
-/// Tunnel behält seinen Namen und seinen Laufzustand als Startzustand.
+/// Tunnel behält seinen Namen und seinen Laufzustand als Startzustand. Einer config.json ohne Tunnel wird
+/// er hinzugefügt; ihr Modus und ihre Benutzer-Einstellungen bleiben.
 /// </summary>
 public sealed record UmstiegPlan(string Quelle, string Ziel, Konfiguration? NeueKonfig, IReadOnlyList<string> Hinweise);
 
@@ -68,7 +69,9 @@ public static class Umstieg
             Tunnel = { new TunnelKonfig { Name = gewaehlt.Name } },
             Benutzer = { DarfSchalten = true, StartZustand = gewaehlt.Laeuft ? "an" : "aus" },
         };
-        hinweise.Add("Keine config.json vorhanden: Modus standard angelegt, Benutzer dürfen schalten, Port wie bisher.");
+        if (vorhanden is not null) { vorhanden.Tunnel.Add(neu.Tunnel[0]); neu = vorhanden; }
+        hinweise.Add(vorhanden is null ? "Keine config.json vorhanden: Modus standard angelegt, Benutzer dürfen schalten, Port wie bisher."
+            : $"config.json ohne Tunnel: Tunnel '{gewaehlt.Name}' hinzugefügt, Modus und Benutzer bleiben.");
         return new UmstiegPlan(gewaehlt.Name, gewaehlt.Name, neu, hinweise);
     }
 }

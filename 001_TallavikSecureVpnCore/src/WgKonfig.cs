@@ -14,7 +14,7 @@ public static partial class WgKonfig
 
     /// <summary>Bereinigt: ListenPort entfernt, sonst textgleich.</summary>
     public static string Bereinigen(string text) =>
-        string.Join("\n", Zeilen(text).Where(z => !Schluessel(z).Equals("ListenPort", StringComparison.OrdinalIgnoreCase))) + "\n";
+        string.Join("\n", Zeilen(text).Where(z => !Schluessel(z).Equals("ListenPort", StringComparison.OrdinalIgnoreCase))) + (text.EndsWith('\n') ? "" : "\n");
 
     /// <summary>
     /// Leichte Prüfung: prüft, ob die .conf die erwarteten Abschnitte und Felder hat.
@@ -55,7 +55,7 @@ public static partial class WgKonfig
 
     /// <summary>
     /// Rewrites every parsable Endpoint line to the given port and leaves unparsable ones
-    /// unchanged; the result always ends with a single added newline.
+    /// unchanged; the result ends with a newline, added only when the text has none.
     /// </summary>
     public static string EndpunktPortSetzen(string text, int port)
         => string.Join("\n", Zeilen(text).Select(z =>
@@ -67,7 +67,7 @@ public static partial class WgKonfig
             // "[fd00::1]:51820".
             var h = m.Groups["h"].Value.Contains(':') ? "[" + m.Groups["h"].Value + "]" : m.Groups["h"].Value;
             return $"Endpoint = {h}:{port}";
-        })) + "\n";
+        })) + (text.EndsWith('\n') ? "" : "\n");
 
     /// <summary>
     /// DNS-Angabe je nach Eintragungsart:

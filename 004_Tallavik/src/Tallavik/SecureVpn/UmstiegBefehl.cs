@@ -96,9 +96,9 @@ internal static class UmstiegBefehl
         if (plan.NeueKonfig != null)
         {
             // A configuration is only written when the plan supplies one, so an existing
-            // config.json is left alone.
+            // config.json with tunnels is left alone.
             Pfade.AtomarSchreiben(Pfade.Konfig, plan.NeueKonfig.AlsJson());
-            Console.WriteLine("config.json angelegt: Modus standard, Start " + plan.NeueKonfig.Benutzer.StartZustand + ".");
+            Console.WriteLine("config.json geschrieben: Modus " + plan.NeueKonfig.Modus.ToString().ToLowerInvariant() + ", Start " + plan.NeueKonfig.Benutzer.StartZustand + ".");
         }
 
         if (clientEntfernen) ClientDeinstallieren();
