@@ -89,6 +89,8 @@ internal sealed class Auswahl : Control
         }
         // The menu is at least as wide as the control and opens 2 pixels below it.
         menue.MinimumSize = new Size(Width, 0);
+        // Nach dem Schließen geht das Menü mit seinem Fenster, erst wenn der Klick verarbeitet ist.
+        menue.Closed += (_, _) => BeginInvoke(new Action(menue.Dispose));
         menue.Show(this, new Point(0, Height + 2));
     }
 

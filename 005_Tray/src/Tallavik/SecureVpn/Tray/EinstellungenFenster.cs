@@ -260,7 +260,8 @@ internal sealed partial class EinstellungenFenster : Form
     private Control TunnelSeite()
     {
         var import = new Knopf("Datei importieren …", KnopfArt.Normal, "\uE8E5", false);
-        import.Click += (_, _) => Importieren();
+        // Eine unlesbare Datei oder ein nicht beschreibbarer Eingang wird unten gemeldet.
+        import.Click += (_, _) => { try { Importieren(); } catch (Exception ex) { Meldung("Import gescheitert: " + ex.Message, fehler: true); } };
 
         var name = new FlowLayoutPanel
         {

@@ -91,8 +91,10 @@ internal class Knopf : Button
     public static Knopf NurSymbol(string symbol, string tipp, int groesse = 36)
     {
         var k = new Knopf("", KnopfArt.Normal, symbol) { Width = groesse, Height = groesse, AccessibleName = tipp };
-        // The ToolTip is created per call and not kept in a field.
-        new ToolTip().SetToolTip(k, tipp);
+        // The ToolTip is created per call and not kept in a field; it goes with the button.
+        var tt = new ToolTip();
+        tt.SetToolTip(k, tipp);
+        k.Disposed += (_, _) => tt.Dispose();
         return k;
     }
 }

@@ -116,25 +116,25 @@ internal sealed class PersonenListe : ListBox
             if (p > i)
             {
                 var stueck = name[i..p];
-                var b = TextRenderer.MeasureText(g, stueck, Schrift.Halbfett, Size.Empty,
-                    TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter).Width;
+                var b = Math.Min(r.Right - x, TextRenderer.MeasureText(g, stueck, Schrift.Halbfett, Size.Empty,
+                    TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter).Width);
                 // Each piece is measured and drawn with the same flags, so pieces line up without
-                // padding between them.
+                // padding between them; a piece past the right edge is cut with an ellipsis.
                 TextRenderer.DrawText(g, stueck, Schrift.Halbfett, new Rectangle(x, r.Y, b, r.Height),
-                    Farbe.Text, TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
+                    Farbe.Text, TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
                 x += b;
             }
             if (treffer.w is null)
                 break;
             var passt = name.Substring(treffer.p, treffer.w.Length);
-            var bb = TextRenderer.MeasureText(g, passt, Schrift.Halbfett, Size.Empty,
-                TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter).Width;
+            var bb = Math.Min(r.Right - x, TextRenderer.MeasureText(g, passt, Schrift.Halbfett, Size.Empty,
+                TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter).Width);
             // On the selected card the highlight uses the stronger yellow, because the card itself
             // is already the pale yellow.
             using (var gelb = new SolidBrush(gewaehlt ? Farbe.Gelb : Farbe.GelbFlaeche))
                 g.FillRectangle(gelb, x, r.Y + 2, bb, r.Height - 4);
             TextRenderer.DrawText(g, passt, Schrift.Halbfett, new Rectangle(x, r.Y, bb, r.Height),
-                Farbe.Text, TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
+                Farbe.Text, TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
             x += bb;
             // Searching continues after the match, so overlapping matches are not highlighted
             // twice; the loop also stops once x passes the right edge.

@@ -80,7 +80,8 @@ internal sealed class Schrittleiste : Panel
         Zeichnen.Glatt(g);
         if (Gestaltung.Symbol is { } logo)
         {
-            using var bild = new Icon(logo, 32, 32).ToBitmap();
+            using var symbol = new Icon(logo, 32, 32);
+            using var bild = symbol.ToBitmap();
             g.DrawImage(bild, 20, 22, 28, 28);
         }
         Zeichnen.Text(g, "Einrichtung", Schrift.Halbfett, Farbe.Text,

@@ -55,6 +55,9 @@ internal sealed class TrayKontext : ApplicationContext
     /// after the last.
     /// </summary>
     private readonly System.Threading.Timer _netzwechsel;
+    /// <summary>Die Anmeldungen an den statischen Ereignissen, damit Dispose sie wieder löst.</summary>
+    private readonly System.Net.NetworkInformation.NetworkAddressChangedEventHandler _adresseGeaendert;
+    private readonly Microsoft.Win32.SessionSwitchEventHandler _sitzungGewechselt;
 
     private const string SupportMail = "support@vpn-hilfe.example";
 
@@ -149,12 +152,12 @@ internal sealed class TrayKontext : ApplicationContext
         });
         // NetworkChange meldet jeden Wechsel der Netz-Eigenschaften – erst nach einer Weile prüfen,
         // damit das neue Netz seine Anschrift hat.
-        System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += (_, _) =>
+        System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += _adresseGeaendert = (_, _) =>
         {
             try { _netzwechsel.Change(TimeSpan.FromSeconds(15), System.Threading.Timeout.InfiniteTimeSpan); }
             catch { }
         };
-        Microsoft.Win32.SystemEvents.SessionSwitch += (_, e) =>
+        Microsoft.Win32.SystemEvents.SessionSwitch += _sitzungGewechselt = (_, e) =>
         {
             if (e.Reason is Microsoft.Win32.SessionSwitchReason.SessionLogon or Microsoft.Win32.SessionSwitchReason.SessionUnlock
                 && NetzDa(_zustand) && _status?.LaufwerkeWiederherstellen == true)
@@ -336,7 +339,13 @@ internal sealed class TrayKontext : ApplicationContext
         PipeAntwort a = await PipeClient.SendenAsync(PipeBefehl.Diagnose);
         // SetText needs the STA UI thread; the await resumes there because it was started from a
         // UI event.
-        Clipboard.SetText(a.Text ?? a.Fehler ?? "keine Daten");
+        try { Clipboard.SetText(a.Text ?? a.Fehler ?? "keine Daten"); }
+        catch (System.Runtime.InteropServices.ExternalException ex)
+        {
+            // Ein anderes Programm hält die Zwischenablage offen.
+            Hinweis("TALLAVIK Secure VPN", "Zwischenablage nicht verfügbar: " + ex.Message, ToolTipIcon.Warning);
+            return;
+        }
         Hinweis("TALLAVIK Secure VPN", "Diagnose in die Zwischenablage kopiert. Sie können sie in eine E-Mail an den Support einfügen.", ToolTipIcon.Info);
     }
 
@@ -371,6 +380,12 @@ internal sealed class TrayKontext : ApplicationContext
         // Hiding before disposing removes the icon from the notification area at once instead of
         // leaving a ghost until the mouse passes over it.
         if (disposing) { _symbol.Visible = false; _symbol.Dispose(); _takt.Dispose(); _animation.Dispose(); _fenster.Dispose(); }
+        if (disposing)
+        {
+            System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged -= _adresseGeaendert;
+            Microsoft.Win32.SystemEvents.SessionSwitch -= _sitzungGewechselt;
+            _netzwechsel.Dispose();
+        }
         base.Dispose(disposing);
     }
 }
