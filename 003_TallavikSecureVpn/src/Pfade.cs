@@ -105,7 +105,7 @@ public static class Pfade
     {
         // For a UAC-filtered token, IsInRole returns false even when the account belongs to
         // Administrators, which is why KannAdminWerden looks further.
-        var id = WindowsIdentity.GetCurrent();
+        using var id = WindowsIdentity.GetCurrent();
         return new WindowsPrincipal(id).IsInRole(WindowsBuiltInRole.Administrator);
     }
 
