@@ -34,7 +34,7 @@ public static class LeuchtturmAdresse
     /// "host", "host:port" oder "[ipv6]:port" in Host und Port; ohne Port 443, denn der
     /// Leuchtturm ist ein HTTPS-Gerät. null bei einer ungültigen Adresse.
     /// </summary>
-    public static (string, int)? Zerlegen(string adresse)
+    public static (string Host, int Port)? Zerlegen(string adresse)
     {
         var a = adresse.Trim();
         string host;

@@ -15,7 +15,7 @@ public sealed record LeuchtturmAntwort(LeuchtturmStand Stand, string Text, IPAdd
 /// </summary>
 public sealed class LeuchtturmAbfrage
 {
-    private readonly Func<IPAddress, bool>? _über;
+    private readonly Func<IPAddress, bool>? _ueberTunnel;
     private readonly Func<IPAddress, bool> _zulaessig;
     private readonly TimeSpan _limit;
     private readonly Func<string, CancellationToken, Task<IPAddress[]>> _aufloesen;
@@ -26,7 +26,7 @@ public sealed class LeuchtturmAbfrage
         TimeSpan? zeitlimit = null,
         Func<string, CancellationToken, Task<IPAddress[]>>? aufloesen = null)
     {
-        _über = ueberTunnel;
+        _ueberTunnel = ueberTunnel;
         // By default only private addresses count, since a public one can be reached from outside
         // the office as well.
         _zulaessig = zulaessig ?? Netzadresse.IstPrivat;
@@ -77,21 +77,21 @@ public sealed class LeuchtturmAbfrage
                 return new(LeuchtturmStand.NameUnbekannt, $"{host} ist hier unbekannt (keine DNS-Auflösung). Bitte die Schreibweise prüfen oder die IP-Adresse eintragen.");
         }
         // All addresses are filtered; if any resolved address is allowed, the name is accepted.
-        var zulässig = treffer.Where(_zulaessig).ToList();
-        if (zulässig.Count == 0)
+        var zulaessigeIps = treffer.Where(_zulaessig).ToList();
+        if (zulaessigeIps.Count == 0)
             return new(LeuchtturmStand.OeffentlicheAdresse, istName
                 ? $"{host} zeigt hier auf die öffentliche Adresse {treffer[0]}. Die ist auch von unterwegs erreichbar, damit lässt sich das Büro nicht erkennen. Bitte die interne IP der Firewall eintragen oder im Büro-DNS einen internen Eintrag für {host} anlegen."
                 : $"{host} ist eine öffentliche Adresse und von überall erreichbar, damit lässt sich das Büro nicht erkennen. Bitte die interne Adresse eines Geräts im Büro eintragen, meist die der Firewall (z. B. 192.168.10.1).", treffer[0]);
 
         // Addresses routed through the tunnel are removed, because reaching them would succeed
         // outside the office too.
-        var über = _über is null ? zulässig : zulässig.Where(ip => !_über(ip)).ToList();
-        if (über.Count == 0)
+        var ohneTunnel = _ueberTunnel is null ? zulaessigeIps : zulaessigeIps.Where(ip => !_ueberTunnel(ip)).ToList();
+        if (ohneTunnel.Count == 0)
             return new(LeuchtturmStand.UeberTunnel,
-                $"{adresse} wird gerade über den VPN-Tunnel erreicht und zählt deshalb nicht. Den Fingerabdruck bitte im Büro ohne VPN holen.", zulässig[0]);
+                $"{adresse} wird gerade über den VPN-Tunnel erreicht und zählt deshalb nicht. Den Fingerabdruck bitte im Büro ohne VPN holen.", zulaessigeIps[0]);
 
         LeuchtturmAntwort? beste = null;
-        foreach (var ip in über)
+        foreach (var ip in ohneTunnel)
         {
             // For a name the typed host is the SNI; for an IP the stored name is used, or the IP
             // text if none is stored.

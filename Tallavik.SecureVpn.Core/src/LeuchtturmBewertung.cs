@@ -57,11 +57,11 @@ public static class LeuchtturmBewertung
         // that case.
         if (z.Vertrauenswuerdig && z.Namen.Count > 0)
         {
-            string? m = LeuchtturmAdresse.Zerlegen(eingabe)?.Item1;
+            string? host = LeuchtturmAdresse.Zerlegen(eingabe)?.Host;
             // The typed host is preferred when the certificate covers it; otherwise the first
             // non-wildcard name is used, and a wildcard only if nothing else exists.
-            l.Name = m != null && !System.Net.IPAddress.TryParse(m, out _) && NameDeckt(z.Namen, m)
-                ? m
+            l.Name = host != null && !System.Net.IPAddress.TryParse(host, out _) && NameDeckt(z.Namen, host)
+                ? host
                 : z.Namen.FirstOrDefault(n => !n.StartsWith("*.")) ?? z.Namen[0];
         }
         return l;

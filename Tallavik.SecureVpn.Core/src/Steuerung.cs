@@ -18,7 +18,7 @@ public sealed class Steuerung
     /// <summary>So lange nach dem Start gilt Aufbau, nicht Ausfall.</summary>
     public static readonly TimeSpan Anlaufzeit = TimeSpan.FromSeconds(30);
 
-    private SteuerAbhaengigkeiten ft;
+    private SteuerAbhaengigkeiten _abh;
 
     private readonly Dictionary<string, DateTime> _letzterNeustart = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, DateTime> _gestartetUm = new(StringComparer.OrdinalIgnoreCase);
@@ -32,7 +32,7 @@ public sealed class Steuerung
 
     public Steuerung(SteuerAbhaengigkeiten d)
     {
-        ft = d;
+        _abh = d;
     }
 
     /// <summary>
@@ -48,28 +48,28 @@ public sealed class Steuerung
     public async Task<StatusDatei> DurchlaufAsync(
         Konfiguration k, bool? benutzerWunschAn, CancellationToken ct)
     {
-        var jetzt = ft.Jetzt();
+        var jetzt = _abh.Jetzt();
         var neuVerbinden = _neuVerbinden;
-        var netz = ft.Netz.Erfassen();
-        OrtErgebnis ort = await BueroErkennung.BestimmenAsync(k, netz, ft.Leuchtturm, ct);
+        var netz = _abh.Netz.Erfassen();
+        OrtErgebnis ort = await BueroErkennung.BestimmenAsync(k, netz, _abh.Leuchtturm, ct);
 
         // An explicit user wish wins over the configured start state; in customer mode without
         // switching rights the start state is forced back.
-        var d = benutzerWunschAn ?? k.Benutzer.StartZustand.Equals("an", StringComparison.OrdinalIgnoreCase);
-        if (k.Modus == Modus.Standard && !k.Benutzer.DarfSchalten) d = k.Benutzer.StartZustand.Equals("an", StringComparison.OrdinalIgnoreCase);
+        var wunschAn = benutzerWunschAn ?? k.Benutzer.StartZustand.Equals("an", StringComparison.OrdinalIgnoreCase);
+        if (k.Modus == Modus.Standard && !k.Benutzer.DarfSchalten) wunschAn = k.Benutzer.StartZustand.Equals("an", StringComparison.OrdinalIgnoreCase);
         // In Auto mode the wish is ignored and only the location counts: tunnels run everywhere
         // except in the office, including with no network.
-        bool soll = k.Modus == Modus.Auto ? !(ort.Ort == Ort.Buero) : d;
+        bool soll = k.Modus == Modus.Auto ? !(ort.Ort == Ort.Buero) : wunschAn;
 
         // Lizenz zuerst: ist sie nicht erlaubt, bleibt der Tunnel aus.
-        var lizenz = ft.Lizenz.Urteil();
+        var lizenz = _abh.Lizenz.Urteil();
         // Logging and notifying happen only when the licence text changes, so an unchanged verdict
         // is not reported again on every pass.
         if (lizenz.Text != _letzteLizenz)
         {
             _letzteLizenz = lizenz.Text;
-            if (!lizenz.Erlaubt) { ft.Log.Schreiben("Lizenz: " + lizenz.Text + " - Tunnel aus"); ft.Melder.MeldenAsync("lizenz", lizenz.Text + ", Tunnel aus"); }
-            else if (lizenz.Warnen) ft.Melder.MeldenAsync("lizenz", lizenz.Text);
+            if (!lizenz.Erlaubt) { _abh.Log.Schreiben("Lizenz: " + lizenz.Text + " - Tunnel aus"); _abh.Melder.MeldenAsync("lizenz", lizenz.Text + ", Tunnel aus"); }
+            else if (lizenz.Warnen) _abh.Melder.MeldenAsync("lizenz", lizenz.Text);
         }
         if (!lizenz.Erlaubt) soll = false;
         // The reason is fixed here and read later by the stop log line; it is set even when soll
@@ -81,13 +81,13 @@ public sealed class Steuerung
         // logged too.
         if (ortZeile != _letzterOrt)
         {
-            ft.Log.Schreiben($"Ort: {ort.Ort} - {ort.Begruendung}. Netz: {netz.Kurz()}");
+            _abh.Log.Schreiben($"Ort: {ort.Ort} - {ort.Begruendung}. Netz: {netz.Kurz()}");
             _letzterOrt = ortZeile;
         }
         if (ort.Warnung != _letzteLeuchtturmWarnung)
         {
             _letzteLeuchtturmWarnung = ort.Warnung;
-            if (ort.Warnung != null) { ft.Log.Schreiben("Leuchtturm: " + ort.Warnung); ft.Melder.MeldenAsync("leuchtturm", ort.Warnung); }
+            if (ort.Warnung != null) { _abh.Log.Schreiben("Leuchtturm: " + ort.Warnung); _abh.Melder.MeldenAsync("leuchtturm", ort.Warnung); }
         }
 
         // The internet check runs at most once per pass and only when a tunnel needs it; a null
@@ -95,7 +95,7 @@ public sealed class Steuerung
         InternetErgebnis? internet = null;
         async Task<InternetErgebnis> InternetAsync()
         {
-            internet ??= await ft.Internet(k).PruefenAsync(ct);
+            internet ??= await _abh.Internet(k).PruefenAsync(ct);
             return internet;
         }
 
@@ -105,9 +105,9 @@ public sealed class Steuerung
             Modus = k.Modus.ToString().ToLowerInvariant(),
             Ort = ort.Ort.ToString().ToLowerInvariant(),
             OrtGrund = ort.Begruendung, Netz = netz.Kurz(),
-            BenutzerWunsch = k.Modus == Modus.Standard ? (d ? "an" : "aus") : null,
+            BenutzerWunsch = k.Modus == Modus.Standard ? (wunschAn ? "an" : "aus") : null,
             Lizenz = lizenz.Text, LizenzGesperrt = !lizenz.Erlaubt, LizenzWarnung = lizenz.Warnen,
-            TestBis = lizenz.Erlaubt ? ft.Lizenz.TestBis : null
+            TestBis = lizenz.Erlaubt ? _abh.Lizenz.TestBis : null
         };
         foreach (var tk in k.Tunnel)
         {
@@ -125,7 +125,7 @@ public sealed class Steuerung
 
             // The actual state is read after the tunnel pass so the status shows the result of any
             // start or stop.
-            var ist = ft.Tunnel.Zustand(tk.Name);
+            var ist = _abh.Tunnel.Zustand(tk.Name);
             ts.Ist = !ist.Eingerichtet ? "fehlt" : ist.Laeuft ? "laeuft" : "aus";
             ts.HandshakeAlterSek = ist.HandshakeAlterSek;
             ts.Endpunkt = ist.Endpunkt;
@@ -152,7 +152,7 @@ public sealed class Steuerung
         Func<Task<InternetErgebnis>> internetAsync, DateTime jetzt, CancellationToken ct)
     {
         // Setup happens on every pass; a missing tunnel is reported once per distinct error text.
-        var ist = ft.Tunnel.Einrichten(t);
+        var ist = _abh.Tunnel.Einrichten(t);
         if (!ist.Eingerichtet)
         {
             ts.Hinweis = ist.Fehler ?? "Tunnel nicht eingerichtet";
@@ -164,7 +164,7 @@ public sealed class Steuerung
             if (ist.Laeuft)
             {
                 await StoppenAsync(t, ct);
-                ft.Log.Schreiben($"{t.Name}: gestoppt ({_ausGrund})");
+                _abh.Log.Schreiben($"{t.Name}: gestoppt ({_ausGrund})");
             }
             return;
         }
@@ -177,7 +177,7 @@ public sealed class Steuerung
         // Darf der Tunnel starten oder laufen?
         if (!ist.Laeuft)
         {
-            if (ft.Tunnel.Volltunnel(t.Name))
+            if (_abh.Tunnel.Volltunnel(t.Name))
             {
                 // Volltunnel ins Ungewisse waere glatt verloren.
                 var inet = await internetAsync();
@@ -200,7 +200,7 @@ public sealed class Steuerung
                     return;
                 }
             }
-            ft.Log.Schreiben($"{t.Name}: gestartet, {ft.Tunnel.Zustand(t.Name).Endpunkt ?? "Endpunkt noch offen"}");
+            _abh.Log.Schreiben($"{t.Name}: gestartet, {_abh.Tunnel.Zustand(t.Name).Endpunkt ?? "Endpunkt noch offen"}");
             // After a successful start, the next wait or error message is logged again.
             _letzteMeldung.Remove(t.Name);
             return;
@@ -230,11 +230,11 @@ public sealed class Steuerung
         var w = t.Waechter;
         if (w.EndpunktNeuAufloesen && ist.EndpunktIp != null)
         {
-            var host = ft.Tunnel.EndpunktHost(t.Name);
+            var host = _abh.Tunnel.EndpunktHost(t.Name);
             // A literal IP needs no resolving; only host names are checked.
             if (host != null && !System.Net.IPAddress.TryParse(host, out _))
             {
-                var ips = await ft.Dns.AAsync(host, k.EndpunktDns, ct);
+                var ips = await _abh.Dns.AAsync(host, k.EndpunktDns, ct);
                 // An empty result is not a change; only a non-empty answer without the current IP
                 // triggers a restart.
                 if (ips.Count > 0 && !ips.Contains(ist.EndpunktIp))
@@ -254,17 +254,17 @@ public sealed class Steuerung
         // Handshake alt: erst eine echte Sonde.
         var pruefziel = w.Pruefziel;
         // Without a probe target only the handshake after the wait can clear the tunnel.
-        bool erreichbar = pruefziel != null && await ft.Netz.PruefzielAsync(pruefziel.Host, pruefziel.Port, ct);
+        bool erreichbar = pruefziel != null && await _abh.Netz.PruefzielAsync(pruefziel.Host, pruefziel.Port, ct);
 
         // The six-second wait gives the tunnel time for a fresh handshake before the state is read
         // again.
-        await ft.Warten(TimeSpan.FromSeconds(6), ct);
-        var nach = ft.Tunnel.Zustand(t.Name);
+        await _abh.Warten(TimeSpan.FromSeconds(6), ct);
+        var nach = _abh.Tunnel.Zustand(t.Name);
         bool okNachAnstoss = erreichbar
                              || (nach.HandshakeAlterSek is int hs2 && hs2 <= w.HandshakeMaxSek);
         if (okNachAnstoss)
         {
-            ft.Log.Schreiben($"{t.Name}: ok nach Anstoss (Pruefziel {(erreichbar ? "erreichbar" : "-")}, " +
+            _abh.Log.Schreiben($"{t.Name}: ok nach Anstoss (Pruefziel {(erreichbar ? "erreichbar" : "-")}, " +
                              $"Handshake vor {nach.HandshakeAlterSek?.ToString() ?? "nie"} s)");
             return;
         }
@@ -295,7 +295,7 @@ public sealed class Steuerung
         // The time is recorded before stopping, so a restart that ends waiting for internet still
         // counts for the lock.
         _letzterNeustart[t.Name] = jetzt;
-        ft.Log.Schreiben($"{t.Name}: NEUSTART ({grund})");
+        _abh.Log.Schreiben($"{t.Name}: NEUSTART ({grund})");
 
         // The tunnel is stopped before the internet check, so the check does not go through the
         // stale tunnel.
@@ -306,13 +306,13 @@ public sealed class Steuerung
         {
             ts.Hinweis = internet.Zustand == InternetZustand.Anmeldeseite
                 ? "warte auf Anmeldung im WLAN" : "warte auf Internet";
-            ft.Log.Schreiben($"{t.Name}: bleibt aus, {internet}");
+            _abh.Log.Schreiben($"{t.Name}: bleibt aus, {internet}");
             return;
         }
 
         await StartenAsync(t, ct);
-        ft.Log.Schreiben($"{t.Name}: nach Neustart {ft.Tunnel.Zustand(t.Name).Endpunkt ?? "-"}");
-        ft.Melder.MeldenAsync("neustart", t.Name + ": " + grund);
+        _abh.Log.Schreiben($"{t.Name}: nach Neustart {_abh.Tunnel.Zustand(t.Name).Endpunkt ?? "-"}");
+        _abh.Melder.MeldenAsync("neustart", t.Name + ": " + grund);
     }
 
     private void Warten(TunnelKonfig t, TunnelStatus ts, InternetErgebnis inet, string was)
@@ -328,10 +328,10 @@ public sealed class Steuerung
     /// </summary>
     private async Task StartenAsync(TunnelKonfig t, CancellationToken ct)
     {
-        await ft.Tunnel.StartenAsync(t.Name, ct);
+        await _abh.Tunnel.StartenAsync(t.Name, ct);
         // The start time is taken after the start call returns, so the start-up grace period
         // begins then.
-        _gestartetUm[t.Name] = ft.Jetzt();
+        _gestartetUm[t.Name] = _abh.Jetzt();
         NrptSetzen(t);
     }
 
@@ -343,11 +343,11 @@ public sealed class Steuerung
         if (n is null || (n.Namespace?.Count ?? 0) == 0 || (n.Server?.Count ?? 0) == 0) return;
         try
         {
-            ft.Nrpt.Setzen(t.Name, n);
+            _abh.Nrpt.Setzen(t.Name, n);
             // Only marked after success, so a failed attempt is retried on the next running pass.
             _nrptAktiv.Add(t.Name);
         }
-        catch (Exception ex) { ft.Log.Schreiben($"{t.Name}: NRPT setzen gescheitert: {ex.Message}"); }
+        catch (Exception ex) { _abh.Log.Schreiben($"{t.Name}: NRPT setzen gescheitert: {ex.Message}"); }
     }
 
     private async Task StoppenAsync(TunnelKonfig t, CancellationToken ct)
@@ -356,11 +356,11 @@ public sealed class Steuerung
         {
             // The NRPT entry is removed first so DNS rules do not point into a stopped tunnel; a
             // failure here is logged and the stop still goes ahead.
-            ft.Nrpt.Entfernen(t.Name);
+            _abh.Nrpt.Entfernen(t.Name);
             _nrptAktiv.Remove(t.Name);
         }
-        catch (Exception ex) { ft.Log.Schreiben($"{t.Name}: NRPT entfernen gescheitert: {ex.Message}"); }
-        await ft.Tunnel.StoppenAsync(t.Name, ct);
+        catch (Exception ex) { _abh.Log.Schreiben($"{t.Name}: NRPT entfernen gescheitert: {ex.Message}"); }
+        await _abh.Tunnel.StoppenAsync(t.Name, ct);
         _gestartetUm.Remove(t.Name);
     }
 
@@ -371,8 +371,8 @@ public sealed class Steuerung
         // tunnel changes.
         if (_letzteMeldung.TryGetValue(tunnel, out var alt) && alt == schluessel) return;
         _letzteMeldung[tunnel] = schluessel;
-        ft.Log.Schreiben(text);
-        if (melden) ft.Melder.MeldenAsync("stoerung", text);
+        _abh.Log.Schreiben(text);
+        if (melden) _abh.Melder.MeldenAsync("stoerung", text);
     }
 
     /// <summary>
