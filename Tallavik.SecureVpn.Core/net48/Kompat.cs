@@ -68,7 +68,7 @@ namespace Tallavik.SecureVpn.Core
         public static string[] Split(this string text, char trenner, StringSplitOptions optionen)
         {
             IEnumerable<string> teile = text.Split(trenner);
-            if (((int)optionen & 2) != 0) teile = teile.Select(t => t.Trim());
+            if (optionen.HasFlag(StringSplitOptions.TrimEntries)) teile = teile.Select(t => t.Trim());
             if (optionen.HasFlag(StringSplitOptions.RemoveEmptyEntries)) teile = teile.Where(t => t.Length > 0);
             return teile.ToArray();
         }

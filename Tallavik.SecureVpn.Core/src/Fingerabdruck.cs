@@ -24,7 +24,7 @@ public static class Hex
         string h = Normal(s);
         // Input that is not hex is dropped first, so the cut counts hex digits only; separators
         // such as colons never shift it.
-        return h.Length <= 16 ? Normal(s) : h[..8] + "…" + h[^8..];
+        return h.Length <= 16 ? h : h[..8] + "…" + h[^8..];
     }
 }
 

@@ -27,10 +27,9 @@ public static class Umstieg
         if (wunsch is not null)
         {
             // Name match ignores case, so a requested "Buero" finds a tunnel named "buero".
-            var t = tunnel.FirstOrDefault(t => t.Name.Equals(wunsch, StringComparison.OrdinalIgnoreCase))
+            gewaehlt = tunnel.FirstOrDefault(t => t.Name.Equals(wunsch, StringComparison.OrdinalIgnoreCase))
                 ?? throw new InvalidOperationException(
                     $"Tunnel '{wunsch}' nicht gefunden. Vorhanden: {string.Join(", ", tunnel.Select(t => t.Name))}");
-            gewaehlt = t;
         }
         else if (tunnel.Count == 1)
         {
