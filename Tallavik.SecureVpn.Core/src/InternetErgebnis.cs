@@ -1,7 +1,7 @@
 namespace Tallavik.SecureVpn.Core;
 
 /// <summary>
-/// Was die Internet-Prüfung herausgefunden hat (docs/SPEC.md §4a).
+/// Was die Internet-Prüfung herausgefunden hat.
 /// </summary>
 public sealed record InternetErgebnis(
     InternetZustand Zustand,

@@ -46,8 +46,8 @@ public static class PipeClient
 }
 
 /// <summary>
-/// Die Named Pipe, über die Tray und Konsole mit dem Dienst reden
-/// (docs/SPEC.md §4c). Zeilenbasiertes JSON.
+/// Die Named Pipe, über die Tray und Konsole mit dem Dienst reden.
+/// Zeilenbasiertes JSON.
 /// </summary>
 public static class PipeProtokoll
 {
@@ -90,11 +90,11 @@ public sealed class PipeAntwort
 }
 
 /// <summary>
-/// Was das Tray-Symbol und die Konsole vom Dienst sehen (docs/SPEC.md §4c).
+/// Was das Tray-Symbol und die Konsole vom Dienst sehen.
 /// </summary>
 public sealed class TrayStatus
 {
-    public string Version { get; set; } = "0.3.12";
+    public string Version { get; set; } = Programm.Version;
 
     public DateTimeOffset Zeit { get; set; }
     public string Kunde { get; set; } = "";
@@ -125,18 +125,18 @@ public sealed class TrayStatus
     public ulong RxBytes { get; set; }
     public ulong TxBytes { get; set; }
 
-    /// <summary>Lizenz gesperrt (SPEC §9).</summary>
+    /// <summary>Lizenz gesperrt.</summary>
     public bool LizenzGesperrt { get; set; }
 
-    /// <summary>Lizenzwarnung oder Hinweis auf den offenen Test (SPEC §9).</summary>
+    /// <summary>Lizenzwarnung oder Hinweis auf den offenen Test.</summary>
     public string? LizenzHinweis { get; set; }
 
-    /// <summary>Aus der Konfiguration, für die Oberfläche durchgereicht (SPEC §4c).</summary>
+    /// <summary>Aus der Konfiguration, für die Oberfläche durchgereicht.</summary>
     public bool LaufwerkeWiederherstellen { get; set; }
 }
 
 /// <summary>
-/// Was über die Pipe erlaubt ist und was die Oberfläche daraus sieht (docs/SPEC.md §4c).
+/// Was über die Pipe erlaubt ist und was die Oberfläche daraus sieht.
 /// </summary>
 public static class Berechtigung
 {

@@ -1,7 +1,7 @@
 namespace Tallavik.SecureVpn.Core;
 
 /// <summary>
-/// Protokoll in eine Datei; wird sie zu groß, wandert sie nach „.alt" (docs/SPEC.md §12).
+/// Protokoll in eine Datei; wird sie zu groß, wandert sie nach „.alt".
 /// </summary>
 public sealed class Protokoll
 {

@@ -8,7 +8,7 @@ namespace Tallavik.SecureVpn.Core;
 /// </summary>
 public sealed class StatusDatei
 {
-    public string Version { get; set; } = "0.3.12";
+    public string Version { get; set; } = Programm.Version;
     public DateTimeOffset Zeit { get; set; }
     public string Kunde { get; set; } = "";
     public string Modus { get; set; } = "";
