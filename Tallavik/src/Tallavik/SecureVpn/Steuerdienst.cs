@@ -7,7 +7,7 @@ using Tallavik.SecureVpn.Core;
 namespace Tallavik.SecureVpn;
 
 /// <summary>
-/// Der TALLAVIK-Steuerdienst (konzept.md 11.1): steuert die WireGuard-Tunneldienste der TALLAVIK-VPN-Tunnel,
+/// Der TALLAVIK-Steuerdienst: steuert die WireGuard-Tunneldienste der TALLAVIK-VPN-Tunnel,
 /// der Benutzer bedient nur die schmale Statusleiste (Pipe). config.json wird im Takt des Durchlaufs neu gelesen, Dateiaenderungen stossen einen Durchlauf frueher an.
 /// </summary>
 internal sealed class Steuerdienst : ServiceBase {
@@ -65,7 +65,7 @@ internal sealed class Steuerdienst : ServiceBase {
 
     // ----- Pipe -----------------------------------------------------------------
 
-    /// <summary>Befehle der Statusleiste (Schnittstelle 15.1). Jeder Befehl wird vor der Ausfuehrung gegen die Konfiguration geprueft (konzept.md 9.2.1/11.1): wer einen Tunnel bestellen darf, entscheidet nur der Dienst.</summary>
+    /// <summary>Befehle der Statusleiste. Jeder Befehl wird vor der Ausfuehrung gegen die Konfiguration geprueft: wer einen Tunnel bestellen darf, entscheidet nur der Dienst.</summary>
     private Task<PipeAntwort> BearbeitenAsync(PipeAnfrage a, string benutzer) {
         // The permission check runs before the switch, so a refused command never writes
         // benutzer.json and never triggers a pass.
@@ -86,7 +86,7 @@ internal sealed class Steuerdienst : ServiceBase {
                 Anstossen();
                 break;
             case PipeBefehl.NeuVerbinden:
-                // konzept.md 11.1.1: Neu verbinden hoechstens einmal je Minute
+                // Neu verbinden hoechstens einmal je Minute
                 if (DateTime.Now - _letztesNeuVerbinden < TimeSpan.FromSeconds(60)) {
                     return Task.FromResult(new PipeAntwort { Fehler = "Bitte einen Moment warten, die Verbindung wird gerade neu aufgebaut.", Status = TrayStatus() });
                 }
@@ -101,7 +101,7 @@ internal sealed class Steuerdienst : ServiceBase {
         return Task.FromResult(new PipeAntwort { Ok = true, Status = TrayStatus() });
     }
 
-    /// <summary>Der per Berechtigung (konzept.md 9.2.1) gefilterte Stand fuer die Statusleiste (Schnittstelle 15.1).</summary>
+    /// <summary>Der per Berechtigung gefilterte Stand fuer die Statusleiste.</summary>
     private TrayStatus TrayStatus() {
         // Read once into a local so that the null check and the use see the same snapshot.
         var status = _status;
@@ -110,7 +110,7 @@ internal sealed class Steuerdienst : ServiceBase {
             : Berechtigung.TrayStatusAus(status, _konfig);
     }
 
-    /// <summary>Der ausfuehrliche Text fuer die Schaltflaeche Diagnose (konzept.md 14.4): Stand, Tunnel und das Ende des Protokolls.</summary>
+    /// <summary>Der ausfuehrliche Text fuer die Schaltflaeche Diagnose: Stand, Tunnel und das Ende des Protokolls.</summary>
     private string DiagnoseText() {
         var sb = new System.Text.StringBuilder();
         sb.AppendLine($"TALLAVIK Secure VPN 0.3.12 auf {Environment.MachineName}, {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
@@ -193,7 +193,7 @@ internal sealed class Steuerdienst : ServiceBase {
                 var fehler = KonfigLaden();
 
                 if (_konfig is null) {
-                    // Auslieferungszustand: kein Tunnel, kein Netz geaendert (konzept.md 7.2)
+                    // Auslieferungszustand: kein Tunnel, kein Netz geaendert
                     StatusSchreiben(new StatusDatei { Zeit = DateTimeOffset.Now, KonfigFehler = fehler, Anzeige = "Störung: VPN nicht eingerichtet" });
                 } else {
                     // Faellig decides whether a license check is due; the null-forgiving operator
@@ -205,7 +205,7 @@ internal sealed class Steuerdienst : ServiceBase {
                     // Example: NaechstePruefungSek 45 with the next license check in 10 s gives a
                     // wait of 11 s, because of the line below.
                     warten = TimeSpan.FromSeconds(status.NaechstePruefungSek);
-                    // eine naehere Lizenzpruefung (konzept.md 7.6) kommt frueher dran als der Durchlaufs-Takt
+                    // eine naehere Lizenzpruefung kommt frueher dran als der Durchlaufs-Takt
                     var lizenzWartet = _lizenz.BisZurNaechsten + TimeSpan.FromSeconds(1);
                     if (lizenzWartet < warten) warten = lizenzWartet;
                 }
@@ -227,7 +227,7 @@ internal sealed class Steuerdienst : ServiceBase {
         }
     }
 
-    /// <summary>Laedt die config.json. Ist sie unlesbar oder ungueltig, bleibt die letzte gueltige Konfiguration aktiv (konzept.md 7.2).</summary>
+    /// <summary>Laedt die config.json. Ist sie unlesbar oder ungueltig, bleibt die letzte gueltige Konfiguration aktiv.</summary>
     private string? KonfigLaden() {
         string? fehler = null;
         try {
@@ -247,7 +247,7 @@ internal sealed class Steuerdienst : ServiceBase {
         return fehler;
     }
 
-    /// <summary>Der Wunsch aus der benutzer.json, die der unprivilegierte Benutzer schreiben darf (konzept.md 9.2).</summary>
+    /// <summary>Der Wunsch aus der benutzer.json, die der unprivilegierte Benutzer schreiben darf.</summary>
     private static bool? BenutzerWunsch() {
         try {
             if (!File.Exists(Pfade.Benutzer)) return null;

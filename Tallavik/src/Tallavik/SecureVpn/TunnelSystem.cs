@@ -8,7 +8,7 @@ using TimeoutException = System.TimeoutException;
 namespace Tallavik.SecureVpn;
 
 /// <summary>
-/// Die Windows-Bindung des Tunnelbetreibers: WireGuard als Dienst (konzept.md 4.5). Der Dienst wird genau einmal angelegt und dann nur
+/// Die Windows-Bindung des Tunnelbetreibers: WireGuard als Dienst. Der Dienst wird genau einmal angelegt und dann nur
 /// noch gestartet und gestoppt (Start bei Bedarf).
 /// </summary>
 internal sealed class TunnelSystem(Protokoll log) : ITunnelSystem {
@@ -25,14 +25,14 @@ internal sealed class TunnelSystem(Protokoll log) : ITunnelSystem {
         // A service whose ImagePath does not mention this program's exe belongs to another
         // program. It is left untouched and reported as a blocking error.
         if (vorhanden is not null && !vorhanden.Contains(Path.GetFileName(Pfade.Exe), StringComparison.OrdinalIgnoreCase)) {
-            // konzept.md 16.3: Fremddienst ist ein blockierter Fehler mit Bedienerhilfe, nie eigenmaechtig entfernen
+            // Fremddienst ist ein blockierter Fehler mit Bedienerhilfe, nie eigenmaechtig entfernen
             return TunnelIst.Fehlt($"Dienst {Dienstname(t.Name)} gehoert einem anderen Programm ({vorhanden}). Offiziellen WireGuard-Client entfernen.");
         }
 
         // Port and DNS are adjusted before the service is created or rebuilt, so the first start
         // already uses the new data.
         if (t.EndpunktPort is { } port) PortAnpassen(t.Name, datei, port);
-        // NRPT-Modus (konzept.md 6.3): die DNS-Zeile der Tunnel-Datei passend zur NRPT-Einstellung halten
+        // NRPT-Modus: die DNS-Zeile der Tunnel-Datei passend zur NRPT-Einstellung halten
         var nrpt = t.Nrpt is { Namespace.Count: > 0, Server.Count: > 0 };
         DnsAnpassen(t.Name, datei, nrpt);
 
@@ -41,7 +41,7 @@ internal sealed class TunnelSystem(Protokoll log) : ITunnelSystem {
             log.Schreiben($"{t.Name}: Tunneldienst angelegt");
         }
         else if (!string.Equals(vorhanden, aufruf, StringComparison.OrdinalIgnoreCase)) {
-            // Programmpfad geaendert: einmalige Nachpflege (konzept.md 4.5)
+            // Programmpfad geaendert: einmalige Nachpflege
             if (Zustand(t.Name).Laeuft)
                 StoppenAsync(t.Name, default).GetAwaiter().GetResult();
             DienstEntfernen(t.Name);
@@ -69,7 +69,7 @@ internal sealed class TunnelSystem(Protokoll log) : ITunnelSystem {
         }
     }
 
-    /// <summary>Passt die DNS-Zeile der Tunnel-Datei an den NRPT-Modus an (konzept.md 6.3).</summary>
+    /// <summary>Passt die DNS-Zeile der Tunnel-Datei an den NRPT-Modus an.</summary>
     private void DnsAnpassen(string name, string datei, bool nrpt) {
         var text = Dpapi.Entschluesseln(File.ReadAllBytes(datei), name);
         var neu = WgKonfig.DnsFuerNrpt(text, nrpt);
@@ -178,7 +178,7 @@ internal sealed class TunnelSystem(Protokoll log) : ITunnelSystem {
 
     /// <summary>
     /// Nimmt die im Eingang abgelegten .conf-Dateien auf, prueft sie und macht daraus die verschluesselten
-    /// Tunnel-Dateien (konzept.md 5.3). Die Rohdatei wird danach immer geloescht.
+    /// Tunnel-Dateien. Die Rohdatei wird danach immer geloescht.
     /// </summary>
     public List<string> EingangVerarbeiten() {
         var importiert = new List<string>();
@@ -202,7 +202,7 @@ internal sealed class TunnelSystem(Protokoll log) : ITunnelSystem {
             } catch (Exception e) {
                 log.Schreiben($"{name}: Import ABGELEHNT: {e.Message}");
             } finally {
-                // die Rohdatei wird nicht stehen gelassen (konzept.md 5.3)
+                // die Rohdatei wird nicht stehen gelassen
                 try { File.Delete(datei); } catch { }
             }
         }
