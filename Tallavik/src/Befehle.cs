@@ -17,11 +17,11 @@ static class Befehle
         var pfad = "\"" + Pfade.Exe + "\" /dienst";
         // If the service already exists it is removed and recreated, so a repeated install also
         // updates path and start settings.
-        var frisch = System.ServiceProcess.ServiceController.GetServices().Any(s => s.ServiceName == "TALLAVIKSecureVPN");
-        if (frisch)
-            DienstSteuerung.Entfernen("TALLAVIKSecureVPN");
+        var vorhanden = System.ServiceProcess.ServiceController.GetServices().Any(s => s.ServiceName == Pfade.Steuerdienst);
+        if (vorhanden)
+            DienstSteuerung.Entfernen(Pfade.Steuerdienst);
         DienstSteuerung.Anlegen(
-            "TALLAVIKSecureVPN", "TALLAVIK Secure VPN",
+            Pfade.Steuerdienst, "TALLAVIK Secure VPN",
             "Steuert die VPN-Verbindung von TALLAVIK (Büro/unterwegs, Selbstheilung). Support: support@vpn-hilfe.example",
             pfad,
             Tunnel.Win32.ServiceStartType.Auto,
@@ -49,10 +49,10 @@ static class Befehle
         catch (Exception ex) { Console.WriteLine("Hinweis: Lizenzdateien (.svpn) nicht zugeordnet (" + ex.Message + ")."); }
         // Starting comes after recovery actions, autostart and watchdog task, so a start failure
         // that throws here still leaves those in place.
-        using var ctl = new System.ServiceProcess.ServiceController("TALLAVIKSecureVPN");
+        using var ctl = new System.ServiceProcess.ServiceController(Pfade.Steuerdienst);
         ctl.Start();
         ctl.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
-        Console.WriteLine($"Dienst TALLAVIKSecureVPN {(frisch ? "neu " : "")}eingerichtet und gestartet: {pfad}");
+        Console.WriteLine($"Dienst TALLAVIKSecureVPN {(vorhanden ? "neu " : "")}eingerichtet und gestartet: {pfad}");
         // Runs only after a successful start, because WaitForStatus throws when the 30 seconds
         // pass.
         TrayInSitzungenStarten();
@@ -70,7 +70,7 @@ static class Befehle
         AppKennung.Entfernen();
         Dateizuordnung.Entfernen();
         Ausfuehren("taskkill.exe", "/IM TALLAVIK.SecureVPN.Tray.exe /F");
-        DienstSteuerung.Entfernen("TALLAVIKSecureVPN");
+        DienstSteuerung.Entfernen(Pfade.Steuerdienst);
         // eigene Tunnel ebenfalls entfernen
         foreach (var t in TunnelSystem.EigeneTunnel())
         {
@@ -219,7 +219,7 @@ static class Befehle
 
         // GetServices is searched instead of constructing a controller so a missing service gives
         // null rather than an exception.
-        using var ctl = System.ServiceProcess.ServiceController.GetServices().FirstOrDefault(x => x.ServiceName == "TALLAVIKSecureVPN");
+        using var ctl = System.ServiceProcess.ServiceController.GetServices().FirstOrDefault(x => x.ServiceName == Pfade.Steuerdienst);
         Console.WriteLine("Steuerdienst: " + (ctl?.Status.ToString() ?? "nicht installiert"));
 
         if (File.Exists(Pfade.Log))
@@ -266,8 +266,8 @@ static class Befehle
                 ? new TunnelSystem(new Protokoll(Pfade.Log, 2 * 1024 * 1024L)).EndpunktHost(t.Name) : null;
             if (host is not null)
             {
-                var auswertung = await DnsAbfrage.AAsync(host, k.EndpunktDns, default);
-                Console.WriteLine($"Endpunkt {t.Name}: {host} = {string.Join(",", auswertung)} (über {string.Join(",", k.EndpunktDns)})");
+                var adressen = await DnsAbfrage.AAsync(host, k.EndpunktDns, default);
+                Console.WriteLine($"Endpunkt {t.Name}: {host} = {string.Join(",", adressen)} (über {string.Join(",", k.EndpunktDns)})");
             }
         }
         return 0;
@@ -294,7 +294,7 @@ static class Befehle
     public static int Waechter()
     {
         var protokoll = new Protokoll(Pfade.Log, 2 * 1024 * 1024L);
-        using var ctl = System.ServiceProcess.ServiceController.GetServices().FirstOrDefault(x => x.ServiceName == "TALLAVIKSecureVPN");
+        using var ctl = System.ServiceProcess.ServiceController.GetServices().FirstOrDefault(x => x.ServiceName == Pfade.Steuerdienst);
         if (ctl is null) { Console.WriteLine("Steuerdienst nicht installiert."); return 3; }
         // A disabled service is left alone on purpose, so an administrator can switch it off
         // without the watchdog restarting it.
@@ -394,9 +394,9 @@ static class Befehle
     public static async Task<int> PipeAsync(string befehl)
     {
         // Parsing ignores case; an unknown command returns 2, as in Einrichten.
-        if (!Enum.TryParse<PipeBefehl>(befehl, true, out var eins))
+        if (!Enum.TryParse<PipeBefehl>(befehl, true, out var pipeBefehl))
         { Console.Error.WriteLine("status | ein | aus | neuverbinden | diagnose"); return 2; }
-        var antwort = await PipeClient.SendenAsync(eins);
+        var antwort = await PipeClient.SendenAsync(pipeBefehl);
         Console.WriteLine(antwort.Fehler == null ? "ok" : "abgelehnt/Fehler: " + antwort.Fehler);
         if (antwort.Status is { } s)
             Console.WriteLine($"Zustand {s.Zustand}, Anzeige \"{s.Anzeige}\", Modus {s.Modus}, " +

@@ -36,7 +36,7 @@ internal sealed class PipeServer {
             try {
                 // At most 10 instances may exist at once. Beyond that, creation throws, which is
                 // logged and retried after one second.
-                pipe = NamedPipeServerStreamAcl.Create("TALLAVIK-SecureVPN",
+                pipe = NamedPipeServerStreamAcl.Create(PipeProtokoll.Name,
                     PipeDirection.InOut, 10,
                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, sicherheit);
                 await pipe.WaitForConnectionAsync(ct);
@@ -64,14 +64,14 @@ internal sealed class PipeServer {
                 zeit.CancelAfter(TimeSpan.FromSeconds(10));
                 // leaveOpen is true because the using block above disposes the pipe.
                 var leser = new StreamReader(pipe, Encoding.UTF8, false, 1024, true);
-                string? linie = await LeseZeileAsync(leser, zeit.Token);
+                string? zeile = await LeseZeileAsync(leser, zeit.Token);
                 string anfragender;
                 try { anfragender = pipe.GetImpersonationUserName(); }
                 catch { anfragender = "?"; }
                 PipeAntwort antwort;
                 try {
-                    var anfrage = linie == null ? null
-                        : PipeProtokoll.Lesen<PipeAnfrage>(linie);
+                    var anfrage = zeile == null ? null
+                        : PipeProtokoll.Lesen<PipeAnfrage>(zeile);
                     antwort = anfrage == null
                         ? new PipeAntwort { Fehler = "leere Anfrage" }
                         : await bearbeiten(anfrage, anfragender);
@@ -100,13 +100,13 @@ internal sealed class PipeServer {
         var sb = new StringBuilder();
         char[] zeichen = new char[256];
         // Eine Zeile, begrenzt auf 4096 Zeichen – längere Eingaben werden verworfen
-        while (sb.Length < 4096) {
+        while (sb.Length < PipeProtokoll.MaxZeichen) {
             int n = await leser.ReadAsync(zeichen.AsMemory(), ct);
             if (n == 0) break;
             sb.Append(zeichen, 0, n);
             int nl = sb.ToString().IndexOf('\n');
             if (nl >= 0) return sb.ToString(0, nl);
         }
-        return sb.Length > 0 && sb.Length < 4096 ? sb.ToString() : null;
+        return sb.Length > 0 && sb.Length < PipeProtokoll.MaxZeichen ? sb.ToString() : null;
     }
 }

@@ -40,7 +40,7 @@ internal sealed class Steuerdienst : ServiceBase {
     private volatile StatusDatei? _status;
 
     public Steuerdienst() {
-        ServiceName = "TALLAVIKSecureVPN";
+        ServiceName = Pfade.Steuerdienst;
         CanHandlePowerEvent = true;
         CanShutdown = true;
         CanStop = true;
@@ -56,9 +56,9 @@ internal sealed class Steuerdienst : ServiceBase {
             new WebhookMelder(() => _konfig, Environment.MachineName, _log), _log, () => DateTime.Now, Task.Delay, _lizenz));
         _ = Task.Run(() => new PipeServer(BearbeitenAsync, _log).LaufenAsync(_ende.Token));
         _waechter = new FileSystemWatcher(Pfade.Daten) { IncludeSubdirectories = true };
-        _waechter.Created += Datei;
-        _waechter.Changed += Datei;
-        _waechter.Renamed += Datei;
+        _waechter.Created += DateiGeaendert;
+        _waechter.Changed += DateiGeaendert;
+        _waechter.Renamed += DateiGeaendert;
         _waechter.EnableRaisingEvents = true;
         _schleife = Task.Run(() => SchleifeAsync(_ende.Token));
     }
@@ -135,7 +135,7 @@ internal sealed class Steuerdienst : ServiceBase {
 
     // ----- Dateipruefung --------------------------------------------------------
 
-    private void Datei(object s, FileSystemEventArgs e) {
+    private void DateiGeaendert(object s, FileSystemEventArgs e) {
         var name = Path.GetFileName(e.FullPath);
         // Reacts only to the three control files and to anything in the import folder; any other
         // file change in the watched tree is ignored.

@@ -13,7 +13,7 @@ namespace Tallavik.SecureVpn;
 /// </summary>
 internal sealed class TunnelSystem(Protokoll log) : ITunnelSystem {
 
-    public static string Dienstname(string tunnel) => "WireGuardTunnel$" + tunnel;
+    public static string Dienstname(string tunnel) => Pfade.TunnelPrefix + tunnel;
 
     /// <summary>Richtet einen Tunnel ein (idempotent): ab hier genau einmal, der Dienst wird danach nur noch gestartet und gestoppt.</summary>
     public TunnelIst Einrichten(TunnelKonfig t) {
@@ -226,8 +226,8 @@ internal sealed class TunnelSystem(Protokoll log) : ITunnelSystem {
     /// <summary>Die Namen der TALLAVIK-Tunnel: WireGuard-Tunneldienste, deren Aufruf auf TALLAVIK.SecureVPN zeigt.</summary>
     public static IEnumerable<string> EigeneTunnel() => ServiceController.GetServices()
         .Select(s => s.ServiceName)
-        .Where(n => n.StartsWith("WireGuardTunnel$", StringComparison.OrdinalIgnoreCase))
-        .Select(n => n["WireGuardTunnel$".Length..])
+        .Where(n => n.StartsWith(Pfade.TunnelPrefix, StringComparison.OrdinalIgnoreCase))
+        .Select(n => n[Pfade.TunnelPrefix.Length..])
         .Where(t => Bildpfad(t)?.Contains("TALLAVIK.SecureVPN", StringComparison.OrdinalIgnoreCase) == true)
         .ToList();
 

@@ -12,8 +12,6 @@ namespace Tallavik.SecureVpn;
 /// </summary>
 internal static class UmstiegBefehl
 {
-    private const string WgPrefix = "WireGuardTunnel$";
-
     private static string WgOrdner => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "WireGuard", "Data", "Configurations");
 
@@ -74,13 +72,13 @@ internal static class UmstiegBefehl
             return 1;
         }
 
-        var end = WgKonfig.Endpunkt(inhalt);
+        var endpunkt = WgKonfig.Endpunkt(inhalt);
         Console.WriteLine(string.Format("Tunnel {0}: Gegenstelle {1}:{2}{3}",
-            plan.Quelle, end?.Item1, end?.Item2, WgKonfig.HatVollenTunnel(inhalt) ? ", Vollumleitung" : ""));
+            plan.Quelle, endpunkt?.Item1, endpunkt?.Item2, WgKonfig.HatVollenTunnel(inhalt) ? ", Vollumleitung" : ""));
 
         // Services whose image path contains TALLAVIK.SecureVPN are skipped, so our own tunnel
         // service survives. Every other WireGuard tunnel service is removed, not only plan.Quelle.
-        foreach (var dienst in ServiceController.GetServices().Where(s => s.ServiceName.StartsWith(WgPrefix, StringComparison.OrdinalIgnoreCase)))
+        foreach (var dienst in ServiceController.GetServices().Where(s => s.ServiceName.StartsWith(Pfade.TunnelPrefix, StringComparison.OrdinalIgnoreCase)))
         {
             var pfad = Bild(dienst.ServiceName) ?? "";
             if (!pfad.Contains("TALLAVIK.SecureVPN", StringComparison.OrdinalIgnoreCase))
@@ -111,11 +109,11 @@ internal static class UmstiegBefehl
     {
         try
         {
-            using var sc = new ServiceController(WgPrefix + name);
+            using var sc = new ServiceController(Pfade.TunnelPrefix + name);
             // A tunnel only counts as running if its service is running and the image path names
             // wireguard.exe. Any error here means false.
             return sc.Status == ServiceControllerStatus.Running &&
-                   (Bild(WgPrefix + name)?.Contains("wireguard.exe", StringComparison.OrdinalIgnoreCase) ?? false);
+                   (Bild(Pfade.TunnelPrefix + name)?.Contains("wireguard.exe", StringComparison.OrdinalIgnoreCase) ?? false);
         }
         catch { return false; }
     }
