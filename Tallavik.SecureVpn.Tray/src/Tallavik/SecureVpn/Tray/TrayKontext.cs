@@ -6,7 +6,7 @@ namespace Tallavik.SecureVpn.Tray;
 
 /// <summary>
 /// Das Symbol im Infobereich – und sonst nichts. Kein Hauptfenster, beim Start wird kein
-/// Fenster angezeigt (Pflichtenheft „tray_ohne_fenster").
+/// Fenster angezeigt.
 /// </summary>
 internal sealed class TrayKontext : ApplicationContext
 {
@@ -211,7 +211,7 @@ internal sealed class TrayKontext : ApplicationContext
         _menuNeu.Visible = a.Status?.TunnelAn == true;
 
         // Aktualisieren wenn es da ist, aber nie aufspringen: es läuft vom Start weg unsichtbar
-        // (Pflichtenheft „tray_ohne_fenster": ein Symbol, kein Hauptfenster – und kein Fenster, das von alleine aufgeht).
+        // (ein Symbol, kein Hauptfenster – und kein Fenster, das von alleine aufgeht).
         // Aktualisiert wird immer: bekommt der Anwender das Fenster zu sehen, soll die Sicht stimmen.
         _fenster.Anzeigen(a.Status, a.Status is null ? a.Fehler : null);
 
