@@ -80,11 +80,11 @@ internal sealed partial class EinstellungenFenster : Form
     {
         _nav = new Navigation(new[]
         {
-            ("\uE713", "Allgemein"),
+            (Sym.Einstellungen, "Allgemein"),
             ("\uE774", "Tunnel"),
             ("\uE80F", "Büro-Erkennung"),
             ("\uE9D9", "Prüfung und Meldung"),
-            ("\uE8D7", "Lizenz"),
+            (Sym.Schluessel, "Lizenz"),
             ("\uE943", "JSON (Experten)"),
         });
 
@@ -124,7 +124,7 @@ internal sealed partial class EinstellungenFenster : Form
             + "läuft er 30 Tage zum Testen.",
             Gruppe(g =>
             {
-                g.Zeile("\uE8D7", "Kundenschlüssel",
+                g.Zeile(Sym.Schluessel, "Kundenschlüssel",
                     "Für alle Geräte eines Kunden gleich. Leer = Testzeitraum, der Schlüssel wird automatisch vergeben.",
                     _lizenzSchluessel);
                 g.Zeile("\uE7B7", "Testschlüssel",
@@ -252,14 +252,14 @@ internal sealed partial class EinstellungenFenster : Form
                 "Auch ohne Adminrechte ein- und ausschalten (nur Standard).", _darfSchalten);
             g.Zeile("\uE7E8", "Startzustand", "Nach dem Hochfahren (nur Standard).", _startZustand);
             g.Zeile("\uE916", "Prüfung alle", "Sekunden zwischen zwei Durchläufen (15–3600).", MitEinheit(_intervall, "Sekunden"));
-            g.Zeile("\uE8E5", "Netzlaufwerke wiederherstellen",
+            g.Zeile(Sym.Datei, "Netzlaufwerke wiederherstellen",
                 "Nach dem Verbinden die gespeicherten Laufwerke des Benutzers neu verbinden "
                 + "und gestörte reparieren (Fehler 85).", _laufwerke);
         }));
 
     private Control TunnelSeite()
     {
-        var import = new Knopf("Datei importieren …", KnopfArt.Normal, "\uE8E5", false);
+        var import = new Knopf("Datei importieren …", KnopfArt.Normal, Sym.Datei, false);
         // Eine unlesbare Datei oder ein nicht beschreibbarer Eingang wird unten gemeldet.
         import.Click += (_, _) => { try { Importieren(); } catch (Exception ex) { Meldung("Import gescheitert: " + ex.Message, fehler: true); } };
 
@@ -326,7 +326,7 @@ internal sealed partial class EinstellungenFenster : Form
         leiste.Controls.Add(KnopfMit("Neue Regel", "\uE710", (_, _) =>
         {
             // The displayed rule is saved before a new one is appended and selected.
-            RegelSichern(-2);
+            RegelSichern();
             // The name counts from the list size. With 2 rules the new one is "Regel 3", so after
             // deletions names can repeat.
             _regeln.Add(new RegelFelder { Name = $"Regel {_regeln.Count + 1}" });
@@ -835,12 +835,8 @@ internal sealed partial class EinstellungenFenster : Form
     private static IEnumerable<string> VorhandeneTunnelDateien()
     {
         if (!Directory.Exists(Pfade.Tunnel)) return Enumerable.Empty<string>();
-        return Directory.GetFiles(Pfade.Tunnel, "*.conf.dpapi").Select(f =>
-        {
-            var dateiname = Path.GetFileName(f)!;
-            // Strips the double extension: "buero.conf.dpapi" gives "buero".
-            return dateiname[..^".conf.dpapi".Length];
-        });
+        // Strips the double extension: "buero.conf.dpapi" gives "buero".
+        return Directory.GetFiles(Pfade.Tunnel, "*.conf.dpapi").Select(f => Path.GetFileName(f)![..^".conf.dpapi".Length]);
     }
 
     private void TunnelDateiAnzeigen()

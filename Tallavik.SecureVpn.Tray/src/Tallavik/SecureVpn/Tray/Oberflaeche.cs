@@ -318,7 +318,7 @@ internal sealed class Schritte : Control
             {
                 using (var b = new SolidBrush(Farbe.Text)) g.FillEllipse(b, k);
                 using var hf = Schrift.Symbol(11);
-                Zeichnen.Text(g, "\uE8FB", hf, Color.White, k, TextFormatFlags.HorizontalCenter);
+                Zeichnen.Text(g, Sym.Haken, hf, Color.White, k, TextFormatFlags.HorizontalCenter);
             }
             else
             {

@@ -70,7 +70,7 @@ internal sealed class PersonenListe : ListBox
             using (var dunkel = new SolidBrush(Farbe.Text))
                 g.FillEllipse(dunkel, kreis);
             using var symbol = Schrift.Symbol(14f);
-            Zeichnen.Text(g, "\uE8FB", symbol, Farbe.Gelb, kreis, TextFormatFlags.HorizontalCenter);
+            Zeichnen.Text(g, Sym.Haken, symbol, Farbe.Gelb, kreis, TextFormatFlags.HorizontalCenter);
         }
         else
         {

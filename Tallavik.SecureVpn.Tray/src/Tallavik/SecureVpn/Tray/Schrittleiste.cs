@@ -109,7 +109,7 @@ internal sealed class Schrittleiste : Panel
                 using (var b = new SolidBrush(Farbe.Text))
                     g.FillEllipse(b, kreis);
                 using var symbol = Schrift.Symbol(11);
-                Zeichnen.Text(g, "\uE8FB", symbol, Color.White, kreis, TextFormatFlags.HorizontalCenter);
+                Zeichnen.Text(g, Sym.Haken, symbol, Color.White, kreis, TextFormatFlags.HorizontalCenter);
             }
             else
             {

@@ -174,8 +174,7 @@ internal sealed class TrayKontext : ApplicationContext
         _abfrageLaeuft = true;
         try
         {
-            PipeAntwort a = await PipeClient.SendenAsync(PipeBefehl.Status);
-            Uebernehmen(a);
+            Uebernehmen(await PipeClient.SendenAsync(PipeBefehl.Status));
         }
         finally
         {
@@ -316,7 +315,7 @@ internal sealed class TrayKontext : ApplicationContext
         _symbol.ShowBalloonTip(8000, titel, text, art);
     }
 
-    private void Hilfe() => Oeffnen("https://hilfe.example/vpn-hilfe");
+    private void Hilfe() => Oeffnen(TallavikKontakt.HilfeUrl);
 
     /// <summary>
     /// async void because it is wired straight to menu and window events; exceptions here are not
