@@ -9,7 +9,7 @@ namespace Tallavik.SecureVpn.Tray;
 /// </summary>
 internal sealed partial class EinstellungenFenster : Form
 {
-    private const int Inhalt = 680;
+    private const int InhaltBreite = 680;
 
     private readonly Navigation _nav;
     private readonly Panel _inhalt;
@@ -88,7 +88,7 @@ internal sealed partial class EinstellungenFenster : Form
             ("\uE943", "JSON (Experten)"),
         });
 
-        _inhalt = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Farbe.Kopf };
+        _inhalt = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Farbe.InhaltFlaeche };
         _meldung = new Label
         {
             AutoSize = false,
@@ -134,7 +134,7 @@ internal sealed partial class EinstellungenFenster : Form
             })));
         _seiten.Add(JsonSeite());
 
-        var oben = new Panel { Dock = DockStyle.Fill, BackColor = Farbe.Kopf };
+        var oben = new Panel { Dock = DockStyle.Fill, BackColor = Farbe.InhaltFlaeche };
         oben.Controls.Add(_inhalt);
         oben.Controls.Add(Fuss());
         Controls.Add(oben);
@@ -170,7 +170,7 @@ internal sealed partial class EinstellungenFenster : Form
             Dock = DockStyle.Bottom,
             Height = 84,
             Padding = new Padding(32, 20, 24, 20),
-            BackColor = Farbe.Kopf,
+            BackColor = Farbe.InhaltFlaeche,
         };
 
         var knoepfe = new FlowLayoutPanel
@@ -180,7 +180,7 @@ internal sealed partial class EinstellungenFenster : Form
             AutoSizeMode = AutoSizeMode.GrowAndShrink,
             FlowDirection = FlowDirection.LeftToRight,
             WrapContents = false,
-            BackColor = Farbe.Kopf,
+            BackColor = Farbe.InhaltFlaeche,
         };
         var zu = new Knopf("Schließen", KnopfArt.Normal) { Margin = new Padding(8, 0, 0, 0) };
         zu.Click += (_, _) => Close();
@@ -217,11 +217,11 @@ internal sealed partial class EinstellungenFenster : Form
 
     private Control JsonSeite()
     {
-        var faltung = new Karte { Width = Inhalt, Height = 420, Padding = new Padding(0), Margin = new Padding(0, 0, 0, 12) };
-        // The text box is 656 wide inside the card of width Inhalt (680), with a 14-pixel left
+        var karte = new Karte { Width = InhaltBreite, Height = 420, Padding = new Padding(0), Margin = new Padding(0, 0, 0, 12) };
+        // The text box is 656 wide inside the card of width InhaltBreite (680), with a 14-pixel left
         // inset.
         _json.SetBounds(14, 10, 656, 400);
-        faltung.Controls.Add(_json);
+        karte.Controls.Add(_json);
 
         var knoepfe = new FlowLayoutPanel
         {
@@ -229,14 +229,14 @@ internal sealed partial class EinstellungenFenster : Form
             AutoSizeMode = AutoSizeMode.GrowAndShrink,
             WrapContents = false,
             Margin = Padding.Empty,
-            BackColor = Farbe.Kopf,
+            BackColor = Farbe.InhaltFlaeche,
         };
         knoepfe.Controls.Add(KnopfMit("Aus Formular erzeugen", "\uE72C", (_, _) => JsonAusFormular()));
         knoepfe.Controls.Add(KnopfMit("Ins Formular übernehmen", "\uE8AD", (_, _) => JsonInsFormular()));
 
         var s = Seite("JSON (Experten)",
             "Dieselbe config.json, die NetLock verteilt. "
-            + "Felder, die das Formular nicht kennt, bleiben erhalten.", faltung, knoepfe);
+            + "Felder, die das Formular nicht kennt, bleiben erhalten.", karte, knoepfe);
         s.Tag = "json";
         return s;
     }
@@ -321,7 +321,7 @@ internal sealed partial class EinstellungenFenster : Form
         var leiste = new FlowLayoutPanel
         {
             AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
-            WrapContents = false, Margin = new Padding(0, 12, 0, 16), BackColor = Farbe.Kopf,
+            WrapContents = false, Margin = new Padding(0, 12, 0, 16), BackColor = Farbe.InhaltFlaeche,
         };
         leiste.Controls.Add(KnopfMit("Neue Regel", "\uE710", (_, _) =>
         {
@@ -921,13 +921,13 @@ internal sealed partial class EinstellungenFenster : Form
             AutoSize = true,
             AutoSizeMode = AutoSizeMode.GrowAndShrink,
             Padding = new Padding(32, 24, 32, 28),
-            BackColor = Farbe.Kopf,
+            BackColor = Farbe.InhaltFlaeche,
             Margin = Padding.Empty,
         };
         box.Controls.Add(new Label
         {
             Text = titel,
-            Font = Schrift.Unter,
+            Font = Schrift.Titel,
             ForeColor = Farbe.Text,
             AutoSize = true,
             Margin = new Padding(0, 0, 0, 6),
@@ -939,7 +939,7 @@ internal sealed partial class EinstellungenFenster : Form
             Font = Schrift.Normal,
             ForeColor = Farbe.Text2,
             AutoSize = true,
-            MaximumSize = new Size(Inhalt, 0),
+            MaximumSize = new Size(InhaltBreite, 0),
             Margin = new Padding(0, 0, 0, 14),
             UseMnemonic = false,
         });
@@ -949,7 +949,7 @@ internal sealed partial class EinstellungenFenster : Form
 
     private static EinstellungsGruppe Gruppe(Action<EinstellungsGruppe> zeilen)
     {
-        var g = new EinstellungsGruppe(Inhalt);
+        var g = new EinstellungsGruppe(InhaltBreite);
         zeilen(g);
         return g;
     }
@@ -968,7 +968,7 @@ internal sealed partial class EinstellungenFenster : Form
     {
         Text = text,
         AutoSize = true,
-        MaximumSize = new Size(Inhalt, 0),
+        MaximumSize = new Size(InhaltBreite, 0),
         Font = Schrift.Klein,
         ForeColor = Farbe.Text2,
         Margin = new Padding(2, 0, 0, 14),

@@ -69,11 +69,11 @@ internal class Knopf : Button
         // disabled face.
         if (!Enabled && Art == KnopfArt.Still) fl = rand = Parent?.BackColor ?? Farbe.Grund;
         Zeichnen.Fuellen(g, r, 6, fl, rand);
-        var ingesamt = Text == "" ? 0 : System.Windows.Forms.TextRenderer.MeasureText(Text, Font).Width;
+        var textBreite = Text == "" ? 0 : System.Windows.Forms.TextRenderer.MeasureText(Text, Font).Width;
         // Total content width, used to centre icon and text together: 18 for an icon alone, 24 for
         // icon plus gap. Example: width 120, text 50, icon gives x = (120 - 74) / 2 = 23.
-        var anfang = ingesamt + (Symbol != null ? (Text == "" ? 18 : 24) : 0);
-        var x = (Width - anfang) / 2;
+        var inhaltBreite = textBreite + (Symbol != null ? (Text == "" ? 18 : 24) : 0);
+        var x = (Width - inhaltBreite) / 2;
         if (Symbol != null)
         {
             using var sf = Schrift.Symbol(16);
@@ -81,7 +81,7 @@ internal class Knopf : Button
             x += Text == "" ? 18 : 24;
         }
         // A quiet text-only button whose text holds an '@' is drawn in link colour.
-        if (Text != "") Zeichnen.Text(g, Text, Font, Art == KnopfArt.Still && Enabled && Symbol == null && Text.Contains('@') ? Farbe.Link : ws, new Rectangle(x, 0, ingesamt + 4, Height));
+        if (Text != "") Zeichnen.Text(g, Text, Font, Art == KnopfArt.Still && Enabled && Symbol == null && Text.Contains('@') ? Farbe.Link : ws, new Rectangle(x, 0, textBreite + 4, Height));
         if (Focused && ShowFocusCues)
             using (var weg = Zeichnen.Rund(new RectangleF(1, 1, Width - 3, Height - 3), 6))
             using (var stift = new Pen(Farbe.Text, 2)) g.DrawPath(stift, weg);
@@ -171,13 +171,13 @@ internal sealed class Feld : Panel
         Zeichnen.Fuellen(g, ClientRectangle, 6, BackColor, Farbe.LinieStark);
         if (!nurLesen)
         {
-            var unten = Box.Focused;
-            using var stift = new SolidBrush(unten ? Farbe.Gelb : Farbe.Platzhalter);
+            var fokus = Box.Focused;
+            using var pinsel = new SolidBrush(fokus ? Farbe.Gelb : Farbe.Platzhalter);
             // The clip keeps only the bottom strip of the rounded shape: 2 pixels high when
             // focused, 1 otherwise, giving an underline that follows the corners.
-            g.SetClip(new Rectangle(0, Height - (unten ? 2 : 1), Width, 2));
+            g.SetClip(new Rectangle(0, Height - (fokus ? 2 : 1), Width, 2));
             using var weg = Zeichnen.Rund(new RectangleF(0, 0, Width, Height), 6);
-            g.FillPath(stift, weg);
+            g.FillPath(pinsel, weg);
             g.ResetClip();
         }
         if (symbol != null)
@@ -257,7 +257,7 @@ internal sealed class Marke : Control
     /// Static so other pages can reuse the palette; the unknown or default kind falls back to a
     /// neutral grey pill.
     /// </summary>
-    public static (Color flaeche, Color yrahmen, Color ypunkt) Farben(MarkenArt a) => a switch
+    public static (Color flaeche, Color textFarbe, Color punktFarbe) Farben(MarkenArt a) => a switch
     {
         MarkenArt.Gut => (Farbe.GutFlaeche, Farbe.Gut, Farbe.Gut),
         MarkenArt.Achtung => (Farbe.AchtungFlaeche, Farbe.Achtung, Farbe.Achtung),
@@ -268,11 +268,11 @@ internal sealed class Marke : Control
     /// <summary>Ein Zustandsschild zeichnen — auch für Seiten mit eigenem Aussehen.</summary>
     public static void Male(Graphics g, Rectangle r, string text, MarkenArt a)
     {
-        var (flaeche, yrahmen, ypunkt) = Farben(a);
+        var (flaeche, textFarbe, punktFarbe) = Farben(a);
         // A radius of half the height gives fully rounded pill ends.
         Zeichnen.Fuellen(g, r, r.Height / 2f, flaeche);
-        using (var p = new SolidBrush(ypunkt)) g.FillEllipse(p, r.X + 10, r.Y + (r.Height - 7) / 2f, 7, 7);
-        Zeichnen.Text(g, text, Schrift.Klein, yrahmen, new Rectangle(r.X + 21, r.Y, r.Width - 21, r.Height));
+        using (var p = new SolidBrush(punktFarbe)) g.FillEllipse(p, r.X + 10, r.Y + (r.Height - 7) / 2f, 7, 7);
+        Zeichnen.Text(g, text, Schrift.Klein, textFarbe, new Rectangle(r.X + 21, r.Y, r.Width - 21, r.Height));
     }
 
     protected override void OnPaint(PaintEventArgs e)

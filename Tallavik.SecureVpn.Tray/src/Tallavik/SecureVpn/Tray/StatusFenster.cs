@@ -10,7 +10,7 @@ namespace Tallavik.SecureVpn.Tray;
 internal sealed class StatusFenster : Form
 {
     private readonly PictureBox _symbol = new() { Size = new Size(48, 48), Margin = new Padding(0, 0, 14, 0) };
-    private readonly Label _anzeige = new() { AutoSize = true, MaximumSize = new Size(280, 0), Font = Schrift.Unter, UseMnemonic = false };
+    private readonly Label _anzeige = new() { AutoSize = true, MaximumSize = new Size(280, 0), Font = Schrift.Titel, UseMnemonic = false };
     private readonly Label _kunde = new() { AutoSize = true, Font = Schrift.Klein, ForeColor = Farbe.Text2, UseMnemonic = false };
     private readonly Label _ort, _modus, _netz, _handshake, _endpunkt, _daten;
     private readonly Label _lizenz = Hinweis(Farbe.Achtung);
